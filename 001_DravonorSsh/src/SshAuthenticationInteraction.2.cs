@@ -1,0 +1,23 @@
+namespace Dravonor.Ssh;
+
+/// <summary>
+/// Identifies which hop of a jump route an authentication prompt belongs to.
+/// </summary>
+public enum SshAuthenticationRole
+{
+    Target,
+    JumpHost
+}
+
+public enum HostKeyReviewState
+{
+    Unknown,
+    Matches,
+    Changed,
+    InvalidSavedPin
+}
+
+internal interface IOwnedAuthentication
+{
+    SshAuthenticationAttempt Authentication { get; }
+}

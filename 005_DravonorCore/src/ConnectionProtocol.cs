@@ -1,0 +1,10 @@
+namespace Dravonor.Core;
+
+/// <summary>
+/// Protocol used to open a host connection.
+/// </summary>
+public enum ConnectionProtocol
+{
+    Ssh,
+    Rdp
+}

@@ -1,0 +1,34 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Text;
+
+namespace Dravonor.Core;
+
+/// <summary>Normalized remote target registered by an OSC 8 mark.</summary>
+public sealed record TerminalHyperlink
+{
+    public const int MaximumUriCharacters = 2048;
+    public System.Uri Target { get; }
+    public string DisplayHost { get; }
+    public string DisplayTarget { get; }
+    private TerminalHyperlink(System.Uri target)
+    { Target = target; DisplayHost = target.IdnHost; DisplayTarget = target.AbsoluteUri; }
+    /// <summary>
+    /// The target is left out so that logging the record does not reveal the address.
+    /// </summary>
+    public override string ToString() => "TerminalHyperlink { remote target redacted }";
+    /// <summary>
+    /// Control, format and line or paragraph separator characters are rejected so link text cannot
+    /// hide or reorder what is shown.
+    /// </summary>
+    internal static bool ContainsUnsafeCharacters(string value)
+        => value.EnumerateRunes().Any(rune =>
+           {
+               var category = Rune.GetUnicodeCategory(rune);
+               return category is UnicodeCategory.LineSeparator or UnicodeCategory.ParagraphSeparator or
+                      UnicodeCategory.Control or UnicodeCategory.Format;
+           });
+    internal static IReadOnlyDictionary<long, TerminalHyperlink> EmptyMap { get; }
+        = new ReadOnlyDictionary<long, TerminalHyperlink>(
+            new Dictionary<long, TerminalHyperlink>());
+}

@@ -1,0 +1,11 @@
+namespace Dravonor.Core;
+
+/// <summary>
+/// What to do when a terminal link is activated.
+/// </summary>
+public enum TerminalLinkAction
+{
+    None,
+    OpenBrowser,
+    CopyAddress,
+}

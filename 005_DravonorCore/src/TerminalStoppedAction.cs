@@ -1,0 +1,12 @@
+namespace Dravonor.Core;
+
+/// <summary>
+/// Actions offered once a terminal session has stopped.
+/// </summary>
+public enum TerminalStoppedAction
+{
+    None,
+    Reconnect,
+    Close,
+    Save,
+}
