@@ -1,7 +1,10 @@
 using Dravonor.Rdp;
+#if WINDOWS
 using Dravonor.Rdp.Windows;
+#endif
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Handlers;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -11,6 +14,7 @@ using Microsoft.UI.Xaml.Shapes;
 using WinRT.Interop;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Window = Microsoft.UI.Xaml.Window;
+#endif
 
 namespace Dravonor.App;
 
@@ -44,13 +48,27 @@ internal sealed class EmbeddedRdpView : View, IDisposable
     /// </summary>
     internal void MarkStopped(string text)
     { if (Retired || IsStopped) return; IsStopped = true; Report(text); Stopped?.Invoke(); }
-    internal void Hide() { if (Handler is EmbeddedRdpHandler handler) handler.Hide(); }
-    internal void FocusDesktop() { if (Handler is EmbeddedRdpHandler handler) handler.FocusDesktop(); }
+    internal void Hide()
+    {
+#if WINDOWS
+        if (Handler is EmbeddedRdpHandler handler) handler.Hide();
+#endif
+    }
+    internal void FocusDesktop()
+    {
+#if WINDOWS
+        if (Handler is EmbeddedRdpHandler handler) handler.FocusDesktop();
+#endif
+    }
     public void Dispose()
     { if (Retired) return; Retired = true; password = null; connectionCurrent = null;
-        if (Handler is EmbeddedRdpHandler handler) handler.Retire(); }
+#if WINDOWS
+        if (Handler is EmbeddedRdpHandler handler) handler.Retire();
+#endif
+    }
 }
 
+#if WINDOWS
 /// <summary>
 /// Drives the native RDP child window from a 100 ms timer; every pass re-checks retirement because
 /// native calls can re-enter and retire the handler midway.
@@ -178,15 +196,15 @@ internal sealed class EmbeddedRdpHandler : ViewHandler<EmbeddedRdpView, Grid>
     void OnNativeEvent(RdpControlEvent value)
     {
         if (retired || VirtualView.Retired) return;
-        if (value.Kind is RdpControlEventKind.Disconnected or RdpControlEventKind.ConnectionFailed)
+        if (value.Kind is RdpControlEventKind.Disconnected or RdpControlEventKind.FatalError)
         { Stop(value.Kind == RdpControlEventKind.Disconnected
             ? $"Disconnected · code {value.Code}" : $"Connection failed · code {value.Code}"); return; }
-        if (value.Kind == RdpControlEventKind.LoggedIn) loggedIn = true;
-        if (value.Kind == RdpControlEventKind.RemoteSizeChanged)
+        if (value.Kind == RdpControlEventKind.LoginComplete) loggedIn = true;
+        if (value.Kind == RdpControlEventKind.RemoteDesktopSizeChanged)
             remoteSizeDetails = $"Remote size event: {value.Width} × {value.Height} pixels (does not acknowledge DPI).";
         string? status = value.Kind switch { RdpControlEventKind.Connecting => "Connecting…",
-            RdpControlEventKind.TransportConnected => "Transport connected · waiting for login",
-            RdpControlEventKind.LoggedIn => "Logged in · automatic desktop size", _ => null };
+            RdpControlEventKind.Connected => "Transport connected · waiting for login",
+            RdpControlEventKind.LoginComplete => "Logged in · automatic desktop size", _ => null };
         if (status is not null) VirtualView.Report(status);
     }
     void PositionHost()
@@ -250,3 +268,4 @@ internal sealed class EmbeddedRdpHandler : ViewHandler<EmbeddedRdpView, Grid>
     protected override void DisconnectHandler(Grid platformView)
     { Retire(); platformView.Loaded -= Loaded; platformView.Unloaded -= Unloaded; timer.Tick -= Tick; window = null; base.DisconnectHandler(platformView); }
 }
+#endif

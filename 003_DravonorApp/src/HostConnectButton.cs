@@ -2,8 +2,10 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Platform;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Platform;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
+#endif
 
 namespace Dravonor.App;
 
@@ -13,10 +15,13 @@ namespace Dravonor.App;
 /// </summary>
 internal sealed class HostConnectButton : Button
 {
+#if WINDOWS
     HostConnectNativeButton? nativeButton;
+#endif
     bool doubleClick;
     public HostConnectButton()
     {
+#if WINDOWS
         HandlerChanging += (_, _) =>
         { if (nativeButton is not null) nativeButton.DoubleClick -= ActivateDoubleClick; nativeButton = null; };
         HandlerChanged += (_, _) =>
@@ -24,6 +29,7 @@ internal sealed class HostConnectButton : Button
             nativeButton = Handler?.PlatformView as HostConnectNativeButton;
             if (nativeButton is not null) nativeButton.DoubleClick += ActivateDoubleClick;
         };
+#endif
     }
     void ActivateDoubleClick()
     {
@@ -38,9 +44,14 @@ internal sealed class HostConnectButton : Button
     /// Returns false during a pointer click, which stops a single mouse click from connecting.
     /// </summary>
     public bool AllowsClick => doubleClick ||
+#if WINDOWS
         (Handler?.PlatformView is HostConnectNativeButton { PointerActivation: false });
+#else
+        true;
+#endif
 }
 
+#if WINDOWS
 internal sealed class HostConnectButtonHandler : ButtonHandler
 {
     protected override MauiButton CreatePlatformView() => new HostConnectNativeButton();
@@ -72,3 +83,4 @@ internal sealed class HostConnectNativeButton : MauiButton
     protected override void OnKeyDown(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)
     { PointerActivation = false; base.OnKeyDown(e); }
 }
+#endif

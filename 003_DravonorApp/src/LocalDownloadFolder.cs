@@ -1,11 +1,14 @@
+#if WINDOWS
 using Microsoft.UI.Xaml;
-using System.IO;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+#endif
+using System.IO;
 
 namespace Dravonor.App;
 
+#if WINDOWS
 /// <summary>
 /// Wraps a folder the user picked, and checks every name it is given before any lookup or create
 /// inside it.
@@ -51,3 +54,16 @@ internal sealed class LocalDownloadFolder {
         return Dravonor.Core.LocalDownloadName.CreateNew(folder.Path, name);
     }
 }
+#else
+/// <summary>
+/// Off Windows there is no folder picker (WinRT); every member refuses.
+/// </summary>
+internal sealed class LocalDownloadFolder {
+    private LocalDownloadFolder() { }
+    public string DisplayPath => throw new PlatformNotSupportedException();
+    public static Task<LocalDownloadFolder?> PickAsync(CancellationToken ct) =>
+        throw new PlatformNotSupportedException("Choosing a download folder needs Windows.");
+    public Task<bool> ExistsAsync(string name, CancellationToken ct) => throw new PlatformNotSupportedException();
+    public Task<Stream> CreateNewAsync(string name, CancellationToken ct) => throw new PlatformNotSupportedException();
+}
+#endif

@@ -1,11 +1,14 @@
+#if WINDOWS
 using Microsoft.UI.Xaml;
-using System.IO;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+#endif
+using System.IO;
 
 namespace Dravonor.App;
 
+#if WINDOWS
 internal static class LocalTransferFile {
     public static async Task<(string Path, Stream Stream)?> PickResumeAsync(CancellationToken ct, Action validate) {
         ct.ThrowIfCancellationRequested();
@@ -66,3 +69,18 @@ internal static class LocalTransferFile {
         } catch { stream.Dispose(); throw; }
     }
 }
+#else
+/// <summary>
+/// Off Windows there are no file pickers (WinRT); both refuse.
+/// </summary>
+internal static class LocalTransferFile {
+    public static Task<(string Path, Stream Stream)?> PickResumeAsync(CancellationToken ct, Action validate) =>
+        throw new PlatformNotSupportedException("Choosing a local file needs Windows.");
+
+    public static Task<Stream?> PickDestinationAsync(
+        string suggestedName,
+        CancellationToken ct,
+        Action? validateBeforeWrite = null
+    ) => throw new PlatformNotSupportedException("Choosing a local file needs Windows.");
+}
+#endif

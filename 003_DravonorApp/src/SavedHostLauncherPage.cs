@@ -1,9 +1,11 @@
 using System.Threading;
 using Dravonor.Core;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using NativeTextBox = Microsoft.UI.Xaml.Controls.TextBox;
 using NativeTextCompositionEndedEventArgs = Microsoft.UI.Xaml.Controls.TextCompositionEndedEventArgs;
 using NativeTextCompositionStartedEventArgs = Microsoft.UI.Xaml.Controls.TextCompositionStartedEventArgs;
+#endif
 
 namespace Dravonor.App;
 
@@ -28,8 +30,10 @@ public sealed class SavedHostLauncherPage : ContentPage {
     INavigation? navigation;
     Window? observedWindow;
     bool closing, pushing, finishing, shown;
+#if WINDOWS
     NativeTextBox? nativeQuery;
     bool composing;
+#endif
 
     public SavedHostLauncherPage(SavedHostSearch index, CancellationToken lifetime) {
         this.index = index;
@@ -160,6 +164,7 @@ public sealed class SavedHostLauncherPage : ContentPage {
     }
 
     Task ChooseAsync() => closing || lifetime.IsCancellationRequested || selected < 0 || selected >= matches.Count ? Task.CompletedTask : CloseAsync(matches[selected].Id);
+#if WINDOWS
     void AttachKeyboard() {
         // Hooks the native TextBox only once per handler. HandlerChanging detaches it first, so a
         // new handler never gets duplicate subscriptions.
@@ -197,6 +202,11 @@ public sealed class SavedHostLauncherPage : ContentPage {
             Render();
         }
     }
+#else
+    // Off Windows the query box has no native key hooks: no Up/Down/Enter/Escape shortcuts.
+    void AttachKeyboard() { }
+    void DetachKeyboard() { }
+#endif
 
     /// <summary>
     /// Disables input and drops the index, so any late event renders an empty list instead of

@@ -6,10 +6,12 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using Windows.System;
+#endif
 
 namespace Dravonor.App;
 
@@ -181,7 +183,9 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
     float textTop;
     float textHeight;
     double rasterScale = 1;
+#if WINDOWS
     XamlRoot? observedXamlRoot;
+#endif
 
     public TerminalCanvas()
     {
@@ -277,7 +281,9 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
     TerminalInputModes inputModes = TerminalInputModes.Default;
     Action<TerminalInput.Mouse>? mouseInput;
     int selectionRows;
+#if WINDOWS
     UIElement? native;
+#endif
     uint? pointerId;
     uint? linkPointerId;
     uint? remotePointerId;
@@ -709,6 +715,7 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         cursorPhase = true;
     }
 
+#if WINDOWS
     /// <summary>
     /// Runs from both Loaded and HandlerChanged. The root subscription follows the current
     /// XamlRoot, and native handlers are attached only once per platform view.
@@ -1055,21 +1062,29 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
             LinkUnavailable?.Invoke();
         return true;
     }
+#else
+    // Off Windows there is no native pointer surface to hook.
+    void AttachSelection() { }
+    void DetachSelection() { }
+#endif
 
     void StopLinkPointer()
     {
         if (linkPointerId is null)
             return;
         linkPointerId = null;
+#if WINDOWS
         native?.ReleasePointerCaptures();
+#endif
     }
 
+#if WINDOWS
     /// Whether remote protocol mouse currently applies at all: local selection
     /// is not paused and the connection negotiated SGR encoding with tracking on.
     /// Any violated predicate must leave the native pointer completely local.
     bool RemoteMouseEnabled
         => !IsSelectionPaused && inputModes.SgrMouse
-           && inputModes.MouseTracking != TerminalMouseTracking.None;
+           && inputModes.MouseTracking != TerminalMouseTracking.Off;
     static bool ShiftHeld(VirtualKeyModifiers modifiers) => (modifiers & VirtualKeyModifiers.Shift) != 0;
 
     /// One-based live-screen cell under a pointer point, or null outside the
@@ -1197,8 +1212,8 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         lastRemoteCell = cell;
         // X10 has no motion reports, and CLICK reports only held-button
         // motion, so neither mode may receive hover inside the pane.
-        if (inputModes.MouseTracking == TerminalMouseTracking.X10
-            || (inputModes.MouseTracking == TerminalMouseTracking.Click && !dragging))
+        if (inputModes.MouseTracking == TerminalMouseTracking.Buttons
+            || (inputModes.MouseTracking == TerminalMouseTracking.Drag && !dragging))
         {
             CancelPendingMotion();
             return false;
@@ -1208,7 +1223,7 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         var message = MouseMessage(
             cell,
             dragging ? remoteButton : 3,
-            TerminalMouseAction.Motion, args.KeyModifiers);
+            TerminalMouseAction.Move, args.KeyModifiers);
         // Offer returns false for a sample at the already-reported cell; a pending flush for a
         // newer cell still stands, so nothing new is scheduled.
         if (!motion.Offer(message))
@@ -1241,6 +1256,7 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
             ShiftHeld(modifiers),
             (modifiers & VirtualKeyModifiers.Menu) != 0,
             (modifiers & VirtualKeyModifiers.Control) != 0);
+#endif
 
     void CancelPendingMotion()
     {
@@ -1248,6 +1264,24 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         motion.Reset();
     }
 
+    /// Drops the remote pointer, its queued motion and the wheel remainder.
+    void ResetMouseTracking()
+    {
+        if (remotePointerId is not null)
+        {
+            remotePointerId = null;
+#if WINDOWS
+            native?.ReleasePointerCaptures();
+#endif
+        }
+        // Button 3 means none.
+        remoteButton = 3;
+        lastRemoteCell = null;
+        CancelPendingMotion();
+        wheel.Reset();
+    }
+
+#if WINDOWS
     void FlushRemoteMotion(object? sender, EventArgs args)
     {
         motionTimer?.Stop();
@@ -1259,8 +1293,8 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
             || pointerId is not null
             // Queued-but-unsent motion lapses when its mode no longer reports
             // it rather than replaying a stale button posture.
-            || inputModes.MouseTracking == TerminalMouseTracking.X10
-            || (inputModes.MouseTracking == TerminalMouseTracking.Click
+            || inputModes.MouseTracking == TerminalMouseTracking.Buttons
+            || (inputModes.MouseTracking == TerminalMouseTracking.Drag
                 && remotePointerId is null))
         {
             CancelPendingMotion();
@@ -1338,13 +1372,16 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         if (sendRelease && cell is { } value)
             EmitMouse(value, button, TerminalMouseAction.Release, modifiers);
     }
+#endif
 
     void StopPointer()
     {
         if (pointerId is null)
             return;
         pointerId = null;
+#if WINDOWS
         native?.ReleasePointerCaptures();
+#endif
     }
     /// <summary>
     /// Unpacks 0xRRGGBB; null means the cell uses the theme default.

@@ -30,12 +30,15 @@ static class WorkspaceAppearance {
   // Windows alone.
   Command(button); if (!OperatingSystem.IsWindows()) return;
   button.FontSize = 13; button.Padding = new(4,0); button.MinimumHeightRequest = 26; button.HeightRequest = details ? 42 : 26; button.CornerRadius = 0;
+#if WINDOWS
   // Reaches the WinUI button directly to set content alignment. Before a handler exists,
   // PlatformView is null and this does nothing.
   void Align() {if (button.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button platform) platform.HorizontalContentAlignment = leading ? Microsoft.UI.Xaml.HorizontalAlignment.Left : Microsoft.UI.Xaml.HorizontalAlignment.Center;}
   // Runs now and again on every handler change, so a native button created or replaced later still
   // gets the alignment.
-  button.HandlerChanged += (_, _) => Align(); Align();}
+  button.HandlerChanged += (_, _) => Align(); Align();
+#endif
+  }
  /// <summary>Library row: name and dimmed metadata; side by side from 520 DIPs on Windows, otherwise stacked.</summary>
  public static Grid LibraryRow(Button name, string metadata) {
   // The name takes the plain 26 DIP tree row, and long names are cut at the end rather than
