@@ -302,7 +302,7 @@ public sealed record SshJumpRoute(Host Host, Credential Credential)
         // Only a single hop is allowed: the bastion must be SSH, must be the target's own jump
         // host, must differ from the target and must itself have no jump host. An empty bastion id
         // is refused so that it cannot match an unset reference.
-        if (target.Protocol != HostProtocol.Ssh || Host.Protocol != HostProtocol.Ssh || target.JumpHostId != Host.Id ||
+        if (target.Protocol != ConnectionProtocol.Ssh || Host.Protocol != ConnectionProtocol.Ssh || target.JumpHostId != Host.Id ||
             target.Id == Host.Id || Host.Id == Guid.Empty || Host.JumpHostId is not null)
             throw new ArgumentException("An SSH route requires a distinct direct SSH jump host; nested jump hosts are not supported.");
         // The credential must be the one the bastion host selects, not just any valid credential.
@@ -320,7 +320,7 @@ public static class SshPasswordSignIn
         // A host whose selected credential changed must be saved before connecting. Rejecting
         // another existing binding prevents an incomplete host selection from acquiring a password,
         // which would connect as the prior credential while the summary displayed this transient one.
-        if (host.Protocol != HostProtocol.Ssh || host.CredentialId is not null)
+        if (host.Protocol != ConnectionProtocol.Ssh || host.CredentialId is not null)
             throw new ArgumentException("An unchanged SSH host without a credential is required.");
         // The supplied secret may have been cleared from the UI after a save attempt failed.
         password.Validate();

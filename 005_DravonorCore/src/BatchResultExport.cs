@@ -25,7 +25,7 @@ public static class BatchResultExport
         // Taking MaximumHosts + 1 bounds enumeration of the sequence while still catching one
         // extra entry as a count mismatch. Equal counts plus distinct ids on both sides let every
         // host find exactly one state below.
-        var states = progress.Take(MaximumHosts + 1).ToArray(); if (states.Length != hosts.Count || states.Any(state => state is null) || states.Select(state => state.HostId).Distinct().Count() != states.Length || hosts.Any(host => host is null || host.Id == Guid.Empty || host.Protocol != HostProtocol.Ssh || host.Port is < 1 or > 65535) || hosts.Select(host => host.Id).Distinct().Count() != hosts.Count) throw new ArgumentException("The batch snapshot is incomplete or invalid.");
+        var states = progress.Take(MaximumHosts + 1).ToArray(); if (states.Length != hosts.Count || states.Any(state => state is null) || states.Select(state => state.HostId).Distinct().Count() != states.Length || hosts.Any(host => host is null || host.Id == Guid.Empty || host.Protocol != ConnectionProtocol.Ssh || host.Port is < 1 or > 65535) || hosts.Select(host => host.Id).Distinct().Count() != hosts.Count) throw new ArgumentException("The batch snapshot is incomplete or invalid.");
         var byId = states.ToDictionary(state => state.HostId);
         // Blank or over-1,024-character name, address or username rejects the whole report.
         static string Metadata(string value) => string.IsNullOrWhiteSpace(value) || value.Length > 1024 ? throw new ArgumentException("Report host fields require 1–1,024 characters.") : value;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text;
-using Dravonor.Core.Domain;
 
 namespace Dravonor.Core;
 
@@ -61,7 +60,7 @@ public static class CsvHostExport
 }
 
 public sealed record CsvHostImportRow(int RowNumber, string Name, string Address, int Port, string Username,
-    ConnectionProtocol Protocol, string GroupPath, string Outcome, bool WillImport);
+    ConnectionProtocol Protocol, string GroupPath, string Outcome, bool WillImport = false);
 
 /// <summary>Immutable, read-only result of a conservative host CSV import.</summary>
 public sealed class CsvHostImportPlan

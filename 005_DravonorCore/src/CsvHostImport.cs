@@ -31,7 +31,7 @@ public static class CsvHostImport
         { var existing = existingGroups.GetValueOrDefault((parent,part)) ?? []; if(existing.Length > 1) throw new ArgumentException($"CSV row {row.RowNumber} uses an ambiguous existing group path."); var group = existing.SingleOrDefault() ?? new HostGroup(Guid.NewGuid(),part,parent); if(existing.Length == 0) pending.Add(group); parent = group.Id; }
         if(hosts.Any(h => h.GroupId == parent && h.Name == row.Name)) { outcomes.Add(row with { Outcome = "Skipped: name already exists in this group." }); continue; }
         foreach(var group in pending) existingGroups.Add((group.ParentId,group.Name),[group]); createdGroups.AddRange(pending);
-        var host = new Host(Guid.NewGuid(),row.Name,row.Address,row.Port,row.Username,row.Protocol,parent,TrustedHostKey:null); hosts.Add(host); createdHosts.Add(host); outcomes.Add(row with { Outcome = "Add host (no credential or trusted key)", WillImport = true }); }
+        var host = new Host(Guid.NewGuid(),row.Name,row.Address,row.Port,row.Username,row.Protocol,parent,null); hosts.Add(host); createdHosts.Add(host); outcomes.Add(row with { Outcome = "Add host (no credential or trusted key)", WillImport = true }); }
       var plan = new CsvHostImportPlan(workspace,createdGroups.ToArray(),createdHosts.ToArray(),outcomes.ToArray()); plan.Apply(workspace); return plan;
     }
     static bool Valid(string value,int maximum) => !string.IsNullOrWhiteSpace(value) && value.Length <= maximum && !value.Any(char.IsControl);

@@ -57,6 +57,8 @@ public sealed record DeviceClientStatus(DeviceEnrollmentMode Mode, Guid? Id, Dev
 /// <summary>Failure whose message remains safe to display.</summary>
 public sealed class DeviceAccessException(string code, string message) : Exception(message)
 {
+    public DeviceAccessException(string code) : this(code, MessageFor(code)) { }
+
     public string Code { get; } = code;
 
     /// <summary>

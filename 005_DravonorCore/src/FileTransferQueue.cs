@@ -93,7 +93,7 @@ public static class FileTransferQueue
             {
                 // Any exception after cancellation counts as Cancelled, even if it was unrelated
                 // to the token; otherwise it is Failed.
-                state = ct.IsCancellationRequested ? FileTransferState.Cancelled : FileTransferState.Failed;
+                state = ct.IsCancellationRequested ? FileTransferState.Canceled : FileTransferState.Failed;
             }
 
             results[next] = new(item, state, reporter.Finish(state));

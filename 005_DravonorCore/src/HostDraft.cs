@@ -5,8 +5,8 @@ namespace Dravonor.Core;
 /// </summary>
 public sealed record HostCredentialChoice(
     HostCredentialChoiceKind Kind,
-    Guid? CredentialId,
-    string Label)
+    Guid? CredentialId = null,
+    string Label = "")
 {
     public override string ToString() => Label;
 }
@@ -40,7 +40,7 @@ public static class HostCredentialChoices
             .OrderBy(credential => credential.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(credential => credential.Id)
             .Select(credential => new HostCredentialChoice(
-                HostCredentialChoiceKind.SavedCredential,
+                HostCredentialChoiceKind.Saved,
                 credential.Id,
                 $"{credential.Name} · {credential.Kind} [{credential.Id.ToString()[..8]}]")));
         return choices.ToArray();

@@ -1,6 +1,5 @@
 using System.Collections.Frozen;
 using System.Runtime.InteropServices;
-using Dravonor.Core.Models;
 
 namespace Dravonor.Core;
 

@@ -2,9 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Dravonor.Core;
 
-/// <summary>Organizational folder for saved host records.</summary>
-public sealed record HostGroup(Guid Id, string Name, Guid? ParentId = null);
-
 /// <summary>A saved connection. CredentialId is an optional link to stored credential material and
 /// HostKeySha256 is this host's saved host key fingerprint.</summary>
 public sealed record Host(

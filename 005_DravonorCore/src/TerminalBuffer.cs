@@ -55,6 +55,20 @@ public sealed class TerminalBuffer
     public bool CursorBlink { get; private set; } = true;
     public TerminalInputModes InputModes { get; private set; } = new();
 
+    public TerminalBuffer(int columns = 80, int rows = 24, int scrollbackLines = 300, string ansiPalette = "classic")
+    {
+        // Scrollback of 0 disables history entirely.
+        if (scrollbackLines is < 0 or > 5000) throw new ArgumentOutOfRangeException(nameof(scrollbackLines));
+        historyLimit = scrollbackLines;
+        this.ansiPalette = TerminalAnsiPalette.Normalize(ansiPalette);
+        primary = new();
+        alternate = new();
+        historyProjection = new();
+        tabStops = new bool[300];
+        ResetTabStops();
+        Resize(columns, rows);
+    }
+
     public void Resize(int columns, int rows)
     {
         // Columns must be 10–300 and rows 2–100; cells past the new width are cut and broken wide

@@ -10,5 +10,7 @@ public enum TerminalConnectionState
     Connected,
     Disconnected,
     Failed,
-    Closed
+    Closed,
+    Stopped,
+    ExitedUnexpectedly
 }

@@ -14,6 +14,19 @@ public sealed record TerminalHyperlink
     private TerminalHyperlink(System.Uri target)
     { Target = target; DisplayHost = target.IdnHost; DisplayTarget = target.AbsoluteUri; }
     /// <summary>
+    /// Accepts only an absolute http or https address with a host, of at most 2,048 characters.
+    /// </summary>
+    public static bool TryCreate(string uri, out TerminalHyperlink link)
+    {
+        link = null!;
+        if (uri.Length is < 1 or > MaximumUriCharacters ||
+            !System.Uri.TryCreate(uri, UriKind.Absolute, out var target) ||
+            target.Scheme is not ("http" or "https") || string.IsNullOrEmpty(target.Host))
+            return false;
+        link = new TerminalHyperlink(target);
+        return true;
+    }
+    /// <summary>
     /// The target is left out so that logging the record does not reveal the address.
     /// </summary>
     public override string ToString() => "TerminalHyperlink { remote target redacted }";

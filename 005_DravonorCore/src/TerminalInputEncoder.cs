@@ -40,7 +40,10 @@ public sealed record TerminalInputModes(
     bool ApplicationCursorKeys = false,
     bool BracketedPaste = false,
     TerminalMouseTracking MouseTracking = TerminalMouseTracking.Off,
-    bool SgrMouse = false);
+    bool SgrMouse = false)
+{
+    public static TerminalInputModes Default { get; } = new();
+}
 
 /// <summary>Pure, fail-closed encoding for native terminal input events.</summary>
 public static class TerminalInputEncoder

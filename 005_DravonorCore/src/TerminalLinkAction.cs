@@ -5,7 +5,7 @@ namespace Dravonor.Core;
 /// </summary>
 public enum TerminalLinkAction
 {
-    None,
-    OpenBrowser,
-    CopyAddress,
+    Cancel,
+    Open,
+    Copy,
 }

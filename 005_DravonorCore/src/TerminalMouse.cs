@@ -36,7 +36,7 @@ public static class TerminalMouse
         ArgumentNullException.ThrowIfNull(modes);
         // Only SGR encoding is produced; in any other mode, or with an undefined tracking value,
         // nothing is sent.
-        if (!modes.SgrMouse || !Enum.IsDefined(modes.MouseTracking) || modes.MouseTracking == TerminalMouseTracking.None)
+        if (!modes.SgrMouse || !Enum.IsDefined(modes.MouseTracking) || modes.MouseTracking == TerminalMouseTracking.Off)
         {
             return "";
         }

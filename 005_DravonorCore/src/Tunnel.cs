@@ -4,12 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace Dravonor.Core;
 
-public enum TunnelMode
-{
-    Local,
-    Socks
-}
-
 public sealed record TunnelProfile(
     Guid Id,
     Guid HostId,

@@ -4,7 +4,7 @@ public sealed record VaultEnvelope(
     int Version,string Nonce,string Ciphertext,string Tag);
 
 /// <summary>The sole encrypted state and the revision that already includes it.</summary>
-public sealed record VaultSnapshot(long Revision,VaultEnvelope Envelope);
+public sealed record VaultSnapshot(long Revision,VaultEnvelope? Envelope);
 
 /// <summary>A newly encrypted state and the only revision it may replace.</summary>
 public sealed record VaultWrite(long ExpectedRevision,VaultEnvelope Envelope);
@@ -32,7 +32,7 @@ public static class Vault{
         // features first, so older readers still accept simple workspaces.
         int version=workspace.Macros.Any(m=>m.IsSequence&&m.Parameterized)?9:
             workspace.Macros.Any(m=>m.Steps.Any(s=>s.Kind==MacroStepKind.WaitForOutput))?8:
-            workspace.TunnelProfiles.Any(profile=>profile.Mode!=TunnelProfileMode.Local)?7:
+            workspace.TunnelProfiles.Any(profile=>profile.Mode!=TunnelMode.Local)?7:
             workspace.Macros.Any(macro=>macro.IsSequence)?6:
             workspace.Hosts.Any(host=>host.Port!=22)?5:
             workspace.TunnelProfiles.Length>0?4:
@@ -76,7 +76,7 @@ public static class Vault{
             // mirroring the version choice in Encrypt.
             if(envelope.Version<9&&ws.Macros.Any(m=>m.IsSequence&&m.Parameterized)||
                 envelope.Version<8&&ws.Macros.Any(m=>m.Steps.Any(s=>s.Kind==MacroStepKind.WaitForOutput))||
-                envelope.Version<7&&ws.TunnelProfiles.Any(profile=>profile.Mode!=TunnelProfileMode.Local)||
+                envelope.Version<7&&ws.TunnelProfiles.Any(profile=>profile.Mode!=TunnelMode.Local)||
                 envelope.Version<6&&ws.Macros.Any(macro=>macro.IsSequence)||
                 envelope.Version<5&&ws.Hosts.Any(host=>host.Port!=22)||
                 envelope.Version<4&&ws.TunnelProfiles.Length>0||
