@@ -84,7 +84,7 @@ public sealed class TeamAuthenticationService
         }
     }
 
-    public async Task<string> GetAccessTokenAsync(CancellationToken ct = default)
+    public async Task<string?> GetAccessTokenAsync(CancellationToken ct = default)
     {
         await Gate.WaitAsync(ct);
         try

@@ -162,7 +162,7 @@ public sealed class WorkspacePage : ContentPage
  {
   // Labels carry an id prefix so groups with the same name stay distinct. The edited group is left
   // out so it cannot become its own parent.
-  var groups=workspace.Groups.Where(x=>exclude is null||x.Id!=exclude.Value).ToArray(), labels=groups.Select(x=>$"{x.Name} [{x.Id.ToString()[..8]}]").ToArray();
+  var groups=workspace.Groups.Where(x=>exclude is null||x.Id!=exclude.Value).ToArray(); var labels=groups.Select(x=>$"{x.Name} [{x.Id.ToString()[..8]}]").ToArray();
   var value=await DisplayActionSheetAsync("Parent group","Cancel",null,new[]{"Root"}.Concat(labels).ToArray());
   // Cancel throws, so the Action handler aborts the whole edit and shows the canceled status.
   if(value=="Cancel"||value is null)throw new OperationCanceledException();
