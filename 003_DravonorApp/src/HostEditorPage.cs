@@ -97,9 +97,9 @@ internal sealed class HostEditorPage : ContentPage
             // An index of -1 means the remembered credential has no match in the current
             // protocol's choices. The hint then asks for an explicit choice.
             var selection = credential.SelectedIndex < 0 ? null : credentialChoices[credential.SelectedIndex];
-            newCredential.IsVisible = selection?.Kind is HostCredentialChoiceKind.NewPassword or HostCredentialChoiceKind.NewSshKey;
+            newCredential.IsVisible = selection?.Kind is HostCredentialChoiceKind.NewPassword or HostCredentialChoiceKind.NewPrivateKey;
             passwordRow.IsVisible = selection?.Kind == HostCredentialChoiceKind.NewPassword;
-            keyFields.IsVisible = selection?.Kind == HostCredentialChoiceKind.NewSshKey;
+            keyFields.IsVisible = selection?.Kind == HostCredentialChoiceKind.NewPrivateKey;
             credentialHint.Text = selection is null
                 ? "The previous credential is unavailable for this protocol. Select a password credential or explicitly choose None."
                 : "Saved credentials are encrypted in the vault and shared with its authorized members. Edit passwords in Tools → Credentials.";
@@ -182,23 +182,26 @@ internal sealed class HostEditorPage : ContentPage
                 // No selection is saved as None rather than as the stale credential.
                 var selection = credential.SelectedIndex < 0 ? new HostCredentialChoice(HostCredentialChoiceKind.None) : credentialChoices[credential.SelectedIndex];
                 Credential? created = null;
-                if (selection.Kind is HostCredentialChoiceKind.NewPassword or HostCredentialChoiceKind.NewSshKey)
+                if (selection.Kind is HostCredentialChoiceKind.NewPassword or HostCredentialChoiceKind.NewPrivateKey)
                 {
+                    // A password credential carries no key material and a key credential no password.
+                    var key = selection.Kind == HostCredentialChoiceKind.NewPrivateKey;
                     created = new Credential(
-                        Guid.NewGuid(),
-                        credentialName.Text, CredentialKind.Password, username.Text,
-                        Password: selection.Kind == HostCredentialChoiceKind.NewPassword ? password.Text : null,
-                        PrivateKey: privateKey.Text, Passphrase: passphrase.Text);
+                        Guid.NewGuid(), credentialName.Text,
+                        Password: key ? null : password.Text,
+                        Kind: key ? CredentialKind.PrivateKey : CredentialKind.Password,
+                        PrivateKey: key ? privateKey.Text : null, Passphrase: key ? passphrase.Text : null);
                     // Preflight the new vault object before it lands in the committed Workspace.
                     SshCredential.Validate(created);
                 }
                 // A port that is not a plain non-negative integer, or that overflows int, becomes
                 // 0. NumberStyles.None rejects signs, spaces and separators.
                 var host = new Host(id, name.Text, address.Text, int.TryParse(port.Text, System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out int p) ? p : 0, username.Text, targetFolder,
-                    ssh.IsVisible ? ConnectionProtocol.Ssh : ConnectionProtocol.Rdp,
-                    selection.CredentialId ?? created?.Id, ssh.IsVisible && jump.SelectedIndex > 0 ? jumps[jump.SelectedIndex - 1].Id : null,
-                    string.IsNullOrWhiteSpace(pin.Text) ? null : pin.Text);
+                    System.Globalization.CultureInfo.InvariantCulture, out int p) ? p : 0, username.Text, GroupId: targetFolder,
+                    Protocol: ssh.IsVisible ? ConnectionProtocol.Ssh : ConnectionProtocol.Rdp,
+                    CredentialId: selection.CredentialId ?? created?.Id,
+                    JumpHostId: ssh.IsVisible && jump.SelectedIndex > 0 ? jumps[jump.SelectedIndex - 1].Id : null,
+                    HostKeySha256: string.IsNullOrWhiteSpace(pin.Text) ? null : pin.Text);
                 // Cancellation during building discards the result silently. The lifetime
                 // registration handles closing the page.
                 if (lifetime.IsCancellationRequested)

@@ -16,7 +16,7 @@ public sealed class MacroSequencePage : ContentPage
     public static string FormatSteps(IEnumerable<MacroStep> steps) => string.Join(
         "\n\n", steps.Select((step, index) => step.Kind == MacroStepKind.Command
             ? $"{index + 1}. Send command + Enter\n{step.Command}"
-            : step.Kind == MacroStepKind.OutputWait
+            : step.Kind == MacroStepKind.WaitForOutput
                 ? $"{index + 1}. Wait for literal output on all targets (timeout {step.DelayMilliseconds} ms)\n{step.Command}"
                 : $"{index + 1}. Delay {step.DelayMilliseconds} ms"));
 
@@ -74,7 +74,7 @@ public sealed class MacroSequencePage : ContentPage
         var commands = new HorizontalStackLayout { Spacing = 6 };
         commands.Add(Button("+ Command", () => Add(new MacroStep(MacroStepKind.Command, "", 0))));
         commands.Add(Button("+ Delay", () => Add(new MacroStep(MacroStepKind.Delay, "", 1000))));
-        commands.Add(Button("+ Output wait", () => Add(new MacroStep(MacroStepKind.OutputWait, "", 10000))));
+        commands.Add(Button("+ Output wait", () => Add(new MacroStep(MacroStepKind.WaitForOutput, "", 10000))));
         commands.Add(Button("Preview all steps", () =>
         {
             try { var candidate = ReadCandidate(); preview.Text = FormatSteps(candidate.Steps); preview.IsVisible = true; editor.IsVisible = false; error.Text = ""; }
@@ -205,7 +205,7 @@ public sealed class MacroSequencePage : ContentPage
         // for commands.
         InputView input = current.Kind == MacroStepKind.Delay
             ? new Entry { Text = current.Text, Keyboard = Keyboard.Numeric, MaxLength = 5, TextColor = Colors.White }
-            : new Editor { Text = current.Text, HeightRequest = 180, MaxLength = current.Kind == MacroStepKind.OutputWait ? 256 : 32768, TextColor = Colors.White, BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("081321"), IsSpellCheckEnabled = false, IsTextPredictionEnabled = false };
+            : new Editor { Text = current.Text, HeightRequest = 180, MaxLength = current.Kind == MacroStepKind.WaitForOutput ? 256 : 32768, TextColor = Colors.White, BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("081321"), IsSpellCheckEnabled = false, IsTextPredictionEnabled = false };
         // Updates the draft and its list label in place rather than calling Render, which would
         // rebuild this input while the user is typing. Any edit hides a stale preview.
         input.TextChanged += (_, _) =>
@@ -219,7 +219,7 @@ public sealed class MacroSequencePage : ContentPage
             preview.IsVisible = false;
         };
         editor.Add(input);
-        if (current.Kind == MacroStepKind.OutputWait)
+        if (current.Kind == MacroStepKind.WaitForOutput)
         {
             editor.Add(new Label { Text = "Timeout (1–30,000 milliseconds)", TextColor = Colors.White });
             var timeout = new Entry { Text = current.Timeout, Keyboard = Keyboard.Numeric, MaxLength = 5, TextColor = Colors.White };
@@ -255,7 +255,7 @@ public sealed class MacroSequencePage : ContentPage
     /// </summary>
     private static string StepLabel(int index, Draft draft) => $"{index + 1}. {KindLabel(draft.Kind)} · {draft.Text[..Math.Min(80, draft.Text.Length)].Replace('\r', ' ').Replace('\n', ' ')}";
 
-    private static string KindLabel(MacroStepKind kind) => kind == MacroStepKind.OutputWait ? "Output wait" : kind == MacroStepKind.Command ? "Command" : "Delay";
+    private static string KindLabel(MacroStepKind kind) => kind == MacroStepKind.WaitForOutput ? "Output wait" : kind == MacroStepKind.Command ? "Command" : "Delay";
 
     private void Move(Draft draft, int direction)
     {
@@ -284,8 +284,8 @@ public sealed class MacroSequencePage : ContentPage
         var values = steps.Select(step =>
         {
             if (step.Kind == MacroStepKind.Command) return new MacroStep(MacroStepKind.Command, step.Text, 0);
-            if (step.Kind == MacroStepKind.OutputWait)
-                return new MacroStep(MacroStepKind.OutputWait, step.Text, int.TryParse(step.Timeout, NumberStyles.None, CultureInfo.InvariantCulture, out var timeout) ? timeout : 0);
+            if (step.Kind == MacroStepKind.WaitForOutput)
+                return new MacroStep(MacroStepKind.WaitForOutput, step.Text, int.TryParse(step.Timeout, NumberStyles.None, CultureInfo.InvariantCulture, out var timeout) ? timeout : 0);
             // Unlike a timeout, an unparsable delay fails at once with its own message.
             if (!int.TryParse(step.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var delay))
                 throw new ArgumentException("Enter delay durations as whole milliseconds.");

@@ -64,20 +64,23 @@ public sealed class SftpUploadReviewPage : ContentPage
                 new Label { Text = "Review every destination and skipped item. Transfer warnings and limits remain in the full plan below.", TextColor = Colors.LightSlateGray, FontSize = 13 }
             }
         };
-        var searchRow = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) }, Children = { search, { find, 1, 0 } } };
+        var searchRow = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) } };
+        searchRow.Add(search); searchRow.Add(find, 1, 0);
         header.Children.Add(searchRow);
         header.Children.Add(findStatus);
-        var actionRow = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) }, Children = { confirm, { cancel, 1, 0 } } };
+        var actionRow = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new(GridLength.Star), new(GridLength.Auto) } };
+        actionRow.Add(confirm); actionRow.Add(cancel, 1, 0);
         var footer = new VerticalStackLayout { Spacing = 6 };
         if (!hasNewFiles) footer.Children.Add(new Label { Text = "No files can be transferred. Nothing will be written.", TextColor = Colors.Orange, FontSize = 13 });
         footer.Children.Add(new Label { Text = "Find highlights text without hiding any part of the review.", TextColor = Colors.LightSlateGray, FontSize = 12 });
         footer.Children.Add(actionRow);
-        Content = new Grid
+        var layout = new Grid
         {
             Padding = 16, RowSpacing = 10, MaximumWidthRequest = 1000, HorizontalOptions = LayoutOptions.Fill,
-            RowDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) },
-            Children = { header, { details, 0, 1 }, { footer, 0, 2 } }
+            RowDefinitions = { new(GridLength.Auto), new(GridLength.Star), new(GridLength.Auto) }
         };
+        layout.Add(header); layout.Add(details, 0, 1); layout.Add(footer, 0, 2);
+        Content = layout;
     }
 
     void FindNext()

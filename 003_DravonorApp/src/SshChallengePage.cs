@@ -35,7 +35,7 @@ internal sealed class SshChallengePage : ContentPage
         Title = "SSH authentication"; BackgroundColor = Color.FromArgb("0B1423");
         var form = new VerticalStackLayout { Spacing = 10 };
         form.Add(new Label { Text = "SSH authentication", FontSize = 22, FontAttributes = FontAttributes.Bold, TextColor = Colors.White });
-        form.Add(new Label { Text = challenge.Host.Role == SshAuthenticationRole.GatewayJump ? "Verified SSH jump host" : "Verified SSH destination", TextColor = Colors.LightGreen });
+        form.Add(new Label { Text = challenge.Host.Role == SshAuthenticationRole.JumpHost ? "Verified SSH jump host" : "Verified SSH destination", TextColor = Colors.LightGreen });
         form.Add(new Label { Text = Plain(challenge.Host.Name, 256), TextColor = Colors.White, FontAttributes = FontAttributes.Bold });
         form.Add(new Label { Text = $"{Plain(challenge.Host.Username, 256)} @ {Plain(challenge.Host.Address, 253)}:{challenge.Host.Port}", TextColor = Colors.White });
         form.Add(new Label { Text = Plain(challenge.Host.HostKeySha256, 128), TextColor = Colors.LightSlateGray, FontSize = 12 });

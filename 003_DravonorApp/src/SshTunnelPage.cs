@@ -685,9 +685,29 @@ public sealed partial class SshTunnelPage : ContentPage
         RenderProfileControls();
     }
 
+    /// <summary>
+    /// Profile controls follow CanEditProfile: loading and deleting need a selection, saving needs
+    /// the save callback, and saving as new needs a loaded profile to copy.
+    /// </summary>
+    private void RenderProfileControls()
+    {
+        var editable = CanEditProfile;
+        var editing = profiles.FirstOrDefault(profile => profile.Id == editingProfileId);
+        profileSearch.IsEnabled = profilePicker.IsEnabled = newProfile.IsEnabled = editable;
+        profileName.IsEnabled = editable && saveProfile is not null;
+        loadProfile.IsEnabled = editable && SelectedProfile is not null;
+        saveProfileButton.IsEnabled = editable && saveProfile is not null;
+        saveProfileButton.Text = editing is null ? "Save new profile" : "Save profile";
+        saveAsNew.IsEnabled = editable && saveProfile is not null && editing is not null;
+        deleteProfileButton.IsEnabled = editable && deleteProfile is not null && SelectedProfile is not null;
+        loadedProfile.Text = editing is null
+            ? "No saved profile loaded."
+            : $"Loaded profile: {editing.Name} · {ModeLabel(editing.Mode)}";
+    }
+
     private static string ModeLabel(TunnelMode value) => value switch
     {
-        TunnelMode.SocksProxy => "SOCKS proxy",
+        TunnelMode.Socks => "SOCKS proxy",
         TunnelMode.Remote => "Remote forwarding",
         _ => "Local forwarding",
     };
@@ -702,7 +722,7 @@ public sealed partial class SshTunnelPage : ContentPage
                 : $" via {jump.Host.Name} ({jump.Host.Address}:{jump.Host.Port})");
         return profile.Mode switch
         {
-            TunnelMode.SocksProxy =>
+            TunnelMode.Socks =>
                 $"SOCKS proxy on this device: {endpoint}\n{server}\nApplications choose destinations; configure remote DNS. No proxy authentication: other applications on this device can use it.",
             TunnelMode.Remote =>
                 $"Requested server listener: {endpoint} → {profile.Destination}:{profile.RemotePort} reached from this device\n{server}\nServer GatewayPorts policy may expose the listener on other interfaces. This client cannot verify exposure; other server users can connect.",
