@@ -60,4 +60,25 @@ public sealed record RdpPreferenceProfile(
                 Audio
             })
             : throw new ArgumentOutOfRangeException(nameof(Display));
+
+    /// <summary>
+    /// The inverse of <see cref="Serialize"/>; empty text, malformed JSON, another version or a
+    /// Display outside 0..3 throws.
+    /// </summary>
+    public static RdpPreferenceProfile Parse(string json)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(json);
+        var stored = JsonSerializer.Deserialize<Stored>(json) ?? throw new JsonException("No RDP preferences.");
+        if (stored.Version != 1)
+            throw new NotSupportedException("Unsupported RDP preference version.");
+        return stored.Display is >= 0 and <= 3
+            ? new(stored.Display, stored.Clipboard, stored.Audio)
+            : throw new ArgumentOutOfRangeException(nameof(json));
+    }
+
+    private sealed record Stored(
+        [property: System.Text.Json.Serialization.JsonPropertyName("version")] int Version,
+        int Display,
+        bool Clipboard,
+        bool Audio);
 }

@@ -25,6 +25,12 @@ namespace Dravonor.Rdp.Windows {
 	}
 
 	/// <summary>
+	/// One event of the embedded viewer: Code is the disconnect reason or fatal error code, Width
+	/// and Height the reported remote desktop size.
+	/// </summary>
+	public sealed record RdpControlEvent(RdpControlEventKind Kind, int? Code = null, int? Width = null, int? Height = null);
+
+	/// <summary>
 	/// Setup stages of the native control, numbered in the order they run from activation to
 	/// connect.
 	/// </summary>

@@ -80,8 +80,9 @@ public sealed class RdpNativeControl : AxHost
         automation.Server = options.Address.Trim('[', ']');
         automation.UserName = options.Username;
         advanced.RDPPort = options.Port;
-        automation.DesktopWidth = options.Width;
-        automation.DesktopHeight = options.Height;
+        // The COM properties are LONG; Validate keeps the size within 200..8192.
+        automation.DesktopWidth = (int)options.Width;
+        automation.DesktopHeight = (int)options.Height;
         automation.ColorDepth = 32;
         Stage = RdpNativeStage.Credential;
         if (password is not null) RdpControlPolicy.ApplyPassword(automation, password);
