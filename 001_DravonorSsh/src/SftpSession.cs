@@ -11,20 +11,27 @@ public sealed class SftpSession : IAsyncDisposable
     private int disposed;
     public string WorkingDirectory { get; }
     private SftpSession(SftpClient client) { this.client = client; WorkingDirectory = client.WorkingDirectory; }
-    public static async Task<SftpSession> ConnectAsync(Host host, Credential credential,
-        CancellationToken ct = default, SshJumpRoute jump = null, SshAuthenticationInteraction interaction = null)
+    public static async Task<SftpSession> ConnectAsync(Host host, Credential? credential,
+        CancellationToken ct = default, SshJumpRoute? jump = null, SshAuthenticationInteraction? interaction = null)
     {
         // The connect runs on a pool thread with no token so it cannot be torn down midway;
         // WaitAsync lets the caller stop waiting, but the connection may still finish in the
         // background.
         var connect = Task.Run(() => new SftpSession(SshClientFactory.Create(host, credential, jump, interaction)), CancellationToken.None);
-        await connect.WaitAsync(ct).ConfigureAwait(false);
+        try { await connect.WaitAsync(ct).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            // A connect that still finishes after the caller stopped waiting is closed, not leaked.
+            _ = connect.ContinueWith(done => done.Result.DisposeAsync(), CancellationToken.None,
+                TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+            throw;
+        }
         // Safe to read Result here because WaitAsync returned only after the task completed
         // successfully.
         return connect.Result;
     }
     public Task UploadArchiveAsync(ArchiveUploadPlan plan, string destination,
-        IProgress<long> progress = null, CancellationToken ct = default)
+        IProgress<long>? progress = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(plan);
         ValidateEntryPath(destination);
@@ -111,7 +118,7 @@ public sealed class SftpSession : IAsyncDisposable
             ReadDirectoryAsync, ct), ct);
     public Task DownloadDirectoryArchiveAsync(DirectoryDownloadPlan plan,
         Func<CancellationToken, Task<Stream>> createDestination,
-        IProgress<long> progress = null, CancellationToken ct = default)
+        IProgress<long>? progress = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(plan);
         ArgumentNullException.ThrowIfNull(createDestination);
@@ -186,7 +193,7 @@ public sealed class SftpSession : IAsyncDisposable
         }, ct);
     }
     public Task ResumeDownloadAsync(RemoteFile expected, Stream localFile, long reviewedLocalLength,
-        IProgress<long> progress = null, CancellationToken ct = default)
+        IProgress<long>? progress = null, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(expected);
         ArgumentNullException.ThrowIfNull(localFile);
@@ -256,7 +263,7 @@ public sealed class SftpSession : IAsyncDisposable
         }, ct);
     }
     public async Task DownloadAsync(string path, Stream destination,
-        IProgress<long> progress = null, CancellationToken ct = default)
+        IProgress<long>? progress = null, CancellationToken ct = default)
     {
         ValidatePath(path);
         ArgumentNullException.ThrowIfNull(destination);
@@ -271,7 +278,7 @@ public sealed class SftpSession : IAsyncDisposable
         }, ct).ConfigureAwait(false);
     }
     public async Task DownloadReviewedAsync(RemoteFile expected,
-        Func<CancellationToken, Task<Stream>> createDestination, IProgress<long> progress = null,
+        Func<CancellationToken, Task<Stream>> createDestination, IProgress<long>? progress = null,
         CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(expected); ArgumentNullException.ThrowIfNull(createDestination);
@@ -321,7 +328,7 @@ public sealed class SftpSession : IAsyncDisposable
         }, ct).ConfigureAwait(false);
     }
     public async Task UploadAsync(Stream source, string path, bool overwrite = false,
-        IProgress<long> progress = null, CancellationToken ct = default)
+        IProgress<long>? progress = null, CancellationToken ct = default)
     {
         ValidatePath(path);
         ArgumentNullException.ThrowIfNull(source);
@@ -511,7 +518,7 @@ public sealed class SftpSession : IAsyncDisposable
         catch when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
         finally { operations.Release(); }
     }
-    private static async Task CopyAsync(Stream source, Stream destination, IProgress<long> progress,
+    private static async Task CopyAsync(Stream source, Stream destination, IProgress<long>? progress,
         CancellationToken ct)
     {
         var buffer = new byte[65536]; long transferred = 0;

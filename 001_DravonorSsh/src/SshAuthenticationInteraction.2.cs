@@ -11,13 +11,13 @@ public enum SshAuthenticationRole
 
 public enum HostKeyReviewState
 {
-    Unknown,
+    FirstTrust,
     Matches,
     Changed,
-    InvalidSavedPin
+    Invalid
 }
 
 internal interface IOwnedAuthentication
 {
-    SshAuthenticationAttempt Authentication { get; }
+    SshAuthenticationAttempt? Authentication { get; }
 }

@@ -13,7 +13,7 @@ public sealed class SshCommandRunner : ICommandRunner
     /// <summary>Executes one command over a fresh SSH connection and returns its exit status.</summary>
     public async Task<CommandResult> RunAsync(
         Host host,
-        Credential credential,
+        Credential? credential,
         string command,
         CancellationToken ct)
     {

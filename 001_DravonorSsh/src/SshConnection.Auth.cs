@@ -77,3 +77,46 @@ internal sealed class OwnedSftpClient : SftpClient, IOwnedAuthentication
         }
     }
 }
+
+/// <summary>Keyboard-interactive authentication that hands the server's prompts to the application.</summary>
+internal sealed class SshAuthenticationAttempt
+{
+    private readonly Host host;
+    private readonly SshAuthenticationRole role;
+    private readonly SshAuthenticationInteraction? interaction;
+    private readonly KeyboardInteractiveAuthenticationMethod method;
+    private readonly CancellationTokenSource cancellation = new();
+    private int retired;
+
+    public SshAuthenticationAttempt(Host host, SshAuthenticationRole role, SshAuthenticationInteraction? interaction)
+    {
+        this.host = host; this.role = role; this.interaction = interaction;
+        method = new KeyboardInteractiveAuthenticationMethod(host.Username);
+        method.AuthenticationPrompt += Prompt;
+    }
+
+    public AuthenticationMethod Method => method;
+
+    private void Prompt(object? sender, Renci.SshNet.Common.AuthenticationPromptEventArgs e)
+    {
+        // SSH.NET raises prompts on its own thread and reports a throw as a failed authentication.
+        if (interaction is null) throw new InvalidOperationException("The server asked for sign-in prompts.");
+        var challenge = new SshAuthenticationChallenge(
+            new SshAuthenticationHost(host.Id, host.Name, host.Address, host.Port, host.Username, host.HostKeySha256 ?? "", role),
+            e.Instruction, e.Prompts.Select(p => new SshAuthenticationPrompt(p.Id, p.Request, p.IsEchoed)).ToArray());
+        var answers = interaction.RequestAsync(challenge, cancellation.Token).GetAwaiter().GetResult();
+        if (answers is null || answers.Count != e.Prompts.Count)
+            throw new InvalidOperationException("Answer every sign-in prompt.");
+        for (var i = 0; i < answers.Count; i++) e.Prompts[i].Response = answers[i];
+    }
+
+    /// <summary>Cancels an open prompt and releases the method; later calls do nothing.</summary>
+    public void Retire()
+    {
+        if (Interlocked.Exchange(ref retired, 1) != 0) return;
+        cancellation.Cancel();
+        method.AuthenticationPrompt -= Prompt;
+        method.Dispose();
+        cancellation.Dispose();
+    }
+}

@@ -1,3 +1,4 @@
+using Dravonor.Core;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 

@@ -78,7 +78,7 @@ public sealed partial class SshLocalTunnel : IAsyncDisposable
     }
 
     /// <summary>Starts a reverse tunnel bound on the SSH server's loopback interface.</summary>
-    public static async Task<SshLocalTunnel> StartRemoteAsync(Host host, Credential credential,
+    public static async Task<SshLocalTunnel> StartRemoteAsync(Host host, Credential? credential,
         string localHost, int localPort, int remotePort = 0, CancellationToken ct = default,
         SshJumpRoute? jump = null, SshAuthenticationInteraction? interaction = null)
     {
@@ -99,6 +99,21 @@ public sealed partial class SshLocalTunnel : IAsyncDisposable
                 new ForwardedPortRemote(IPAddress.Loopback, (uint)remotePort,
                     addresses[0], (uint)localPort), ct, jump,
             interaction, SshAuthenticationRole.Target).ConfigureAwait(false);
+    }
+
+    private static async Task<SshLocalTunnel> ConnectAsync(Host host, Credential? credential,
+        Func<ForwardedPort> port, CancellationToken ct, SshJumpRoute? jump,
+        SshAuthenticationInteraction? interaction, SshAuthenticationRole role)
+    {
+        var client = await SshConnection.ConnectAsync(host, credential, ct, jump, interaction, role)
+            .ConfigureAwait(false);
+        SshLocalTunnel tunnel;
+        try { tunnel = new SshLocalTunnel(client, port()); }
+        catch { client.Dispose(); throw; }
+        try { await tunnel.StartCoreAsync(ct).ConfigureAwait(false); }
+        catch { await tunnel.DisposeAsync().ConfigureAwait(false); throw; }
+        _ = tunnel.ObserveConnectionAsync();
+        return tunnel;
     }
 
     private async Task StartCoreAsync(CancellationToken ct)

@@ -130,11 +130,32 @@ public sealed partial class SshTerminalSession : ITerminalSession
             throw new ArgumentOutOfRangeException(nameof(columns), "Terminal dimensions must be between 1 and 1000.");
     }
 
+    private async Task Receive()
+    {
+        // The decoder keeps a UTF-8 sequence split across reads until its last byte arrives.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var bytes = new byte[4096];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
+        try
+        {
+            int read;
+            while ((read = await shell.ReadAsync(bytes).ConfigureAwait(false)) > 0)
+            {
+                var count = decoder.GetChars(bytes, 0, read, chars, 0);
+                if (count > 0) await output.Writer.WriteAsync(new string(chars, 0, count)).ConfigureAwait(false);
+            }
+            output.Writer.TryComplete();
+        }
+        catch (Exception ex) { output.Writer.TryComplete(ex); }
+    }
+
     private void Close()
     {
         // Only the first caller disposes; route end, cancellation and DisposeAsync may all race
         // here.
         if (Interlocked.Exchange(ref disposed, 1) != 0) return;
+        // Completing the channel also frees a receive loop waiting on a full channel.
+        output.Writer.TryComplete();
         shell.Dispose();
         client.Dispose();
     }
