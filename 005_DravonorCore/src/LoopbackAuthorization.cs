@@ -6,7 +6,7 @@ namespace Dravonor.Core;
 
 /// <summary>
 /// Receives the browser's sign-in redirect on 127.0.0.1 only (RFC 8252 loopback redirect). The
-/// provider must have http://127.0.0.1:{port}/auth/callback registered as a redirect URI.
+/// provider must have http://127.0.0.1:{port}/callback registered as a redirect URI.
 /// </summary>
 public sealed class LoopbackAuthorization : IAsyncDisposable
 {
@@ -17,7 +17,7 @@ public sealed class LoopbackAuthorization : IAsyncDisposable
         listener = new TcpListener(IPAddress.Loopback, port);
         // Started at once, so a port held by another program fails before the browser opens.
         listener.Start();
-        Callback = new Uri($"http://127.0.0.1:{port}/auth/callback");
+        Callback = new Uri($"http://127.0.0.1:{port}/callback");
     }
 
     public Uri Callback { get; }

@@ -139,8 +139,8 @@ public sealed class OAuthPkceClient(HttpClient http)
     }
 
     /// <summary>
-    /// Exchanges the callback's code with the PKCE verifier; the ID token must name this issuer,
-    /// client and nonce.
+    /// Exchanges the callback's code with the PKCE verifier; an ID token in the reply must name
+    /// this issuer, client and nonce.
     /// </summary>
     public async Task<OAuthTokens> CompleteAsync(PendingAuthorization pending, Uri callback, CancellationToken ct)
     {
@@ -230,8 +230,11 @@ public sealed class OAuthPkceClient(HttpClient http)
     /// </summary>
     static void CheckIdToken(PendingAuthorization pending, string? idToken)
     {
-        var parts = idToken?.Split('.');
-        if (parts is not { Length: 3 })
+        // Only the access and refresh tokens are used, so a reply without an ID token is accepted.
+        if (idToken is null)
+            return;
+        var parts = idToken.Split('.');
+        if (parts.Length != 3)
             throw new OAuthProtocolException("The identity provider sent no valid ID token.");
         JsonDocument claims;
         try
