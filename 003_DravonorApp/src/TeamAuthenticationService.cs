@@ -95,7 +95,7 @@ public sealed class TeamAuthenticationService
                 ?? throw new OAuthProtocolException("Sign in again.");
             // Tokens within 60 seconds of expiry count as expired: one expiring 30 seconds from
             // now is refreshed, not returned.
-            if (session.Tokens.ExpiresAt > DateTimeOffset.UtcNow.AddSeconds(60))
+            if (!session.Tokens.RequiresRefresh(DateTimeOffset.UtcNow))
             {
                 return session.Tokens.AccessToken;
             }

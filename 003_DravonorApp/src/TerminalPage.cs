@@ -7,6 +7,7 @@ public sealed class TerminalPage : ContentPage
 {
     private readonly Host host;
     private readonly Credential credential;
+    private readonly SshJumpRoute? jump;
     /// <summary>
     /// Cancelled exactly once by Stop; every connect, read, send and gate wait observes this token,
     /// so leaving the page ends them all.
@@ -40,10 +41,11 @@ public sealed class TerminalPage : ContentPage
     private bool dirty;
     private Task? connectionTask;
 
-    public TerminalPage(Host host, Credential credential)
+    public TerminalPage(Host host, Credential credential, SshJumpRoute? jump = null)
     {
         this.host = host;
         this.credential = credential;
+        this.jump = jump;
         Title = $"SSH · {host.Name}";
         BackgroundColor = Color.FromArgb("0B1423");
         output = new Label
@@ -135,7 +137,7 @@ public sealed class TerminalPage : ContentPage
         try
         {
             var connected = await SshTerminalSession.ConnectAsync(
-                host, credential, buffer.Columns, buffer.Rows, lifetime.Token);
+                host, credential, buffer.Columns, buffer.Rows, lifetime.Token, jump);
             // The connect call can finish after the page has already left; in that case the new
             // session is never published to this page and is disposed here instead.
             if (stopped)

@@ -19,7 +19,7 @@ public sealed class WorkspacePage : ContentPage
    status, new FlexLayout { Wrap=Microsoft.Maui.Layouts.FlexWrap.Wrap,Children={
    Action("Sign in with browser",async()=>{ Lock(); if(await SignInAsync() is not null) status.Text="Signed in. Connect to your team vault."; }),
    new Button { Text="Cancel sign-in",Command=new Command(()=>signIn?.Cancel())},
-   Action("Connect / unlock vault",ConfigureAsync),Action("Reload",ReloadAsync),Action("Lock",()=>{Lock();return Task.CompletedTask;}),
+   Action("Connect / unlock vault",ConfigureAsync),Action("Reload",ReloadAsync),new Button { Text="Lock",Command=new Command(Lock)},
    Action("Sign out",async()=>{Lock();await authentication.SignOutAsync();SecureStorage.Default.Remove("key");status.Text="Signed out locally. Team key removed from this device; browser SSO may remain signed in.";})}}}
   };
   search.TextChanged+=(_,_)=>Render();
@@ -104,16 +104,18 @@ public sealed class WorkspacePage : ContentPage
  void Render()
  {
   tree.Clear();macros.Clear();
-  // This drops selections for hosts that no longer exist after a reload, delete or edit.
-  selected.IntersectWith(workspace.Hosts.Select(x=>x.Id));
+  // This drops selections for hosts that no longer exist, or are no longer SSH, after a reload,
+  // delete or edit.
+  selected.IntersectWith(workspace.Hosts.Where(x=>x.Protocol==ConnectionProtocol.Ssh).Select(x=>x.Id));
   // With a search term the tree is replaced by a flat, ungrouped match list, and collapse state is
   // ignored.
   if(string.IsNullOrWhiteSpace(search.Text)) AddBranch(null,0);
   else foreach(var h in workspace.Hosts.Where(x=>x.Name.Contains(search.Text,StringComparison.OrdinalIgnoreCase)||x.Address.Contains(search.Text,StringComparison.OrdinalIgnoreCase))) AddHostRow(h,0);
   UpdateSelection();
   if(workspace.Hosts.Length==0) tree.Add(new Label { Text="No hosts yet. Add your first group and SSH or RDP host.",TextColor=Colors.LightSlateGray});
-  // A macro button only loads its command into the editor, and running still goes through review.
-  foreach(var m in workspace.Macros){ var row=new HorizontalStackLayout{Spacing=8};row.Add(Action(m.Name,()=>{command.Text=m.Command;return Task.CompletedTask;}));row.Add(Action("Edit",()=>EditMacroAsync(m)));row.Add(Action("Delete",async()=>{if(await DisplayAlertAsync("Delete macro?",m.Name,"Delete","Cancel"))await SaveAsync(WorkspaceEditing.RemoveMacro(workspace,m.Id));}));macros.Add(row);}    
+  // A macro button only loads its command into the editor, with its parameters filled in first, and
+  // running still goes through review.
+  foreach(var m in workspace.Macros){ var row=new HorizontalStackLayout{Spacing=8};row.Add(Action(m.Name,async()=>{command.Text=m.Parameterized&&!m.IsSequence?await new MacroParametersPage(m,CancellationToken.None).ShowAsync(Navigation)??command.Text:m.Command;}));row.Add(Action("Edit",()=>EditMacroAsync(m)));row.Add(Action("Delete",async()=>{if(await DisplayAlertAsync("Delete macro?",m.Name,"Delete","Cancel"))await SaveAsync(WorkspaceEditing.RemoveMacro(workspace,m.Id));}));macros.Add(row);}    
  }
  void AddBranch(Guid? parent,int depth)
  {
@@ -151,7 +153,7 @@ public sealed class WorkspacePage : ContentPage
   if(host.Protocol==ConnectionProtocol.Ssh)
   {
    var credential=workspace.Credentials.SingleOrDefault(x=>x.Id==host.CredentialId)??throw new ArgumentException("This host needs an SSH credential.");
-   await Navigation.PushAsync(new TerminalPage(host,credential)); return;
+   await Navigation.PushAsync(new TerminalPage(host,credential,workspace.ResolveJumpRoute(host))); return;
   }
   if(!rdp.IsSupported){await DisplayAlertAsync("RDP platform gap","The current PoC opens the Windows Remote Desktop client. Embedded RDP and other platforms are not implemented yet.","OK");return;}
   if(!await DisplayAlertAsync("Open Windows Remote Desktop?",$"Connect to {host.Name} ({host.Address}:{host.Port}). Windows will ask for credentials; the vault password is not copied to the external client. Certificate verification remains enabled.","Open","Cancel")) return;
@@ -185,20 +187,24 @@ public sealed class WorkspacePage : ContentPage
   if(proto==ConnectionProtocol.Ssh) fields=[.. fields,new("Password",credential?.Password??"",true),new("Verified SHA256 SSH host-key fingerprint",host?.HostKeySha256??"")];
   var values=await new InputPage(proto==ConnectionProtocol.Ssh?"SSH host":"RDP host · Windows prompts for credentials",fields).ShowAsync(Navigation);if(values is null)return;
   if(!int.TryParse(values[2],out var port))throw new ArgumentException("Port must be a number.");
-  // An SSH host reuses its credential id or gets a new one. An RDP host stores no credential.
-  var parent=await ChooseGroupAsync();var credentialId=proto==ConnectionProtocol.Ssh?credential?.Id??Guid.NewGuid():null as Guid?;
-  var next=new Host(host?.Id??Guid.NewGuid(),values[0],values[1],port,values[3],proto,parent,credentialId,proto==ConnectionProtocol.Ssh?values[5]:null);
+  // An SSH host reuses its credential id or gets a new one. An RDP host stores no credential. A key
+  // credential left without a password, or an unchanged password, is kept as it is; a new password
+  // for a credential other hosts share gives this host a credential of its own.
+  var keep=credential is not null&&(credential.Kind==CredentialKind.PrivateKey?values.Length>4&&values[4]=="":values.Length>4&&credential.Password==values[4]);
+  var shared=credential is not null&&workspace.Hosts.Any(h=>h.Id!=host?.Id&&h.CredentialId==credential.Id);
+  var parent=await ChooseGroupAsync();var credentialId=proto==ConnectionProtocol.Ssh?(keep||!shared?credential?.Id:null)??Guid.NewGuid():null as Guid?;
+  var next=new Host(host?.Id??Guid.NewGuid(),values[0],values[1],port,values[3],proto,parent,credentialId,proto==ConnectionProtocol.Ssh?values[5]:null,proto==ConnectionProtocol.Ssh?host?.JumpHostId:null);
   // The host's old credential is dropped unless another host still points to it. For example, a
   // host switched from SSH to RDP loses its credential if no other host shares it.
   var hosts=workspace.Hosts.Where(x=>x.Id!=next.Id).Append(next).ToArray(); var credentials=workspace.Credentials.Where(x=>x.Id!=credential?.Id||hosts.Any(h=>h.CredentialId==x.Id)).ToArray();
   // The credential under this id is replaced with the entered password and named after the host.
-  if(credentialId is {} id){credentials=credentials.Where(x=>x.Id!=id).Append(new Credential(id,next.Name,values[4])).ToArray();}
+  if(credentialId is {} id&&!keep){credentials=credentials.Where(x=>x.Id!=id).Append(new Credential(id,next.Name,values[4])).ToArray();}
   await SaveAsync(workspace with { Hosts=hosts,Credentials=credentials});
  }
  async Task EditMacroAsync(Macro? macro)
  {
   RequireUnlocked();var values=await new InputPage("Macro · shell command",new InputField("Name",macro?.Name??""),new InputField("Command",macro?.Command??"",false,true)).ShowAsync(Navigation);if(values is null)return;
-  var next=new Macro(macro?.Id??Guid.NewGuid(),values[0],values[1]);await SaveAsync(workspace with{Macros=workspace.Macros.Where(x=>x.Id!=next.Id).Append(next).ToArray()});
+  var next=macro is null?new Macro(Guid.NewGuid(),values[0],values[1]):macro with{Name=values[0],Command=values[1]};await SaveAsync(workspace with{Macros=workspace.Macros.Where(x=>x.Id!=next.Id).Append(next).ToArray()});
  }
  async Task RunAsync()
  {
