@@ -1,0 +1,39 @@
+using System.Text.RegularExpressions;
+using Dravonor.Headless;
+
+namespace Dravonor.Tests.App;
+
+/// <summary>
+/// MAUI's statics (Application.Current, the dispatcher, Essentials) are process-wide, so every App test
+/// runs in this collection, one at a time, against one app started through the headless host.
+/// </summary>
+[CollectionDefinition("App", DisableParallelization = true)]
+public sealed class AppCollection : ICollectionFixture<AppHost>;
+
+public sealed class AppHost : IDisposable
+{
+    private readonly string state = Path.Combine(Path.GetTempPath(), $"dravonor-host-{Guid.NewGuid():N}.json");
+    public AppHost() { Host = new HeadlessHost(state); Host.Start(); }
+    public HeadlessHost Host { get; }
+    /// <summary>The number the screen gives the control with this text.</summary>
+    public static string Number(string screen, string text) =>
+        Regex.Match(screen, $@"^\[(\d+)\] {Regex.Escape(text)}", RegexOptions.Multiline).Groups[1].Value;
+    public void Dispose() => File.Delete(state);
+}
+
+[Collection("App")]
+public class HostTests(AppHost app)
+{
+    [Fact]
+    public void TheAppStartsOnItsWorkspaceAndAnActionWithoutInputShowsThePagesAlert()
+    {
+        var screen = app.Host.Execute("show");
+        Assert.StartsWith("== DRAVONOR · Team workspace ==\nYour infrastructure. Together.", screen);
+        foreach (var button in new[] { "Sign in with browser", "Connect / unlock vault", "Add host", "Add macro", "Review and run" })
+            Assert.Matches($@"(?m)^\[\d+\] {Regex.Escape(button)}$", screen);
+
+        Assert.Equal("ALERT Check input: Connect and unlock the team vault first. [/OK]",
+            app.Host.Execute("click " + AppHost.Number(screen, "Review and run")));
+        Assert.Equal(screen, app.Host.Execute("accept"));
+    }
+}
