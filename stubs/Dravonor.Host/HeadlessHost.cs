@@ -126,7 +126,7 @@ public sealed class HeadlessHost(string statePath)
                 Label label => label.FormattedText?.ToString() ?? label.Text,
                 Button button => Number(button, button.Text),
                 Entry { IsPassword: true } entry => Number(entry, $"{entry.Placeholder}: {new string('*', entry.Text?.Length ?? 0)}"),
-                InputView input => Number(input, $"{input.Placeholder}: {input.Text}" + (input.IsReadOnly ? " (read-only)" : "")),
+                InputView input => Number(input, $"{input.Placeholder}{(input.IsReadOnly ? " (read-only)" : "")}".TrimStart() + ": " + input.Text),
                 CheckBox box => Number(box, box.IsChecked ? "[x]" : "[ ]"),
                 Switch toggle => Number(toggle, toggle.IsToggled ? "[on]" : "[off]"),
                 Picker picker => Number(picker, $"{picker.Title} (selected {picker.SelectedIndex}): " + string.Join(" | ", picker.Items.Select((item, index) => $"{index} {item}"))),
