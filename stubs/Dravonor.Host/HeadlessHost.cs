@@ -47,6 +47,8 @@ public sealed class HeadlessHost(string statePath)
             window = (Window)application.CreateWindow(new ActivationState(context));
             window.ModalPushing += (_, pushing) => Attach(pushing.Modal);
             Attach(window);
+            ((IWindow)window).Created();
+            ((IWindow)window).Activated();
             return 0;
         });
         Settle(0);
@@ -165,7 +167,13 @@ public sealed class HeadlessHost(string statePath)
                 if (!((IWindow)window!).BackButtonClicked() && window.Navigation.ModalStack.Count > 0) _ = window.Navigation.PopModalAsync();
                 break;
             case ("show", _) when words.Length == 1: break;
-            case ("quit", _) when words.Length == 1: Quit = true; break;
+            case ("quit", _) when words.Length == 1:
+                // As when a platform closes the window: the app's lifecycle handlers run.
+                Quit = true;
+                ((IWindow)window!).Deactivated();
+                ((IWindow)window).Stopped();
+                ((IWindow)window).Destroying();
+                break;
             default: return $"? {line}: not a command for that control ({Commands})";
         }
         return null;

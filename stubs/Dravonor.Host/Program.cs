@@ -9,3 +9,4 @@ while (!host.Quit && Console.ReadLine() is { } line)
     if (Console.IsInputRedirected) Console.WriteLine("> " + line);
     Console.WriteLine(host.Execute(line));
 }
+if (!host.Quit) host.Execute("quit");
