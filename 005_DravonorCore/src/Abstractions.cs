@@ -243,6 +243,7 @@ public sealed class SessionTabs<T>(Action<T> close)
         // re-enters therefore sees an empty workspace.
         var current = tabs.ToArray();
         tabs.Clear();
+        reservations.Clear();
         outputActivity.Clear();
         SelectedId = null;
         foreach (var tab in current) close(tab.Session);
