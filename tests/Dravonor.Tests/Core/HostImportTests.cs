@@ -87,4 +87,14 @@ public class HostImportTests
     [InlineData("# nothing\n")]
     public void OpenSshConfigRefusesGlobalOptionsIncludesPatternsRepeatsAndEmptyFiles(string config) =>
         Assert.Throws<ArgumentException>(() => OpenSshConfigImport.CreatePlan(Workspace.Empty, config));
+
+    [Fact]
+    public async Task ReadersAcceptOnlyBoundedUtf8TextAndNameTheirFormat()
+    {
+        Assert.Equal("é", await KnownHostsImport.ReadAsync(new MemoryStream("é"u8.ToArray())));
+        await Assert.ThrowsAsync<ArgumentException>(() => KnownHostsImport.ReadAsync(new MemoryStream(new byte[KnownHostsImport.MaximumBytes + 1])));
+        await Assert.ThrowsAsync<ArgumentException>(() => KnownHostsImport.ReadAsync(new MemoryStream([0xC3, 0x28])));
+        Assert.Contains("OpenSSH config", (await Assert.ThrowsAsync<ArgumentException>(() => OpenSshConfigImport.ReadAsync(new MemoryStream([0xFF])))).Message);
+        Assert.Contains("MobaXterm configuration", (await Assert.ThrowsAsync<ArgumentException>(() => MobaXtermImport.ReadAsync(new MemoryStream(new byte[OpenSshConfigImport.MaximumBytes + 1])))).Message);
+    }
 }

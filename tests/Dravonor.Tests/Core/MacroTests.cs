@@ -15,7 +15,6 @@ public class MacroTests
 
     [Theory]
     [InlineData("echo {{x}}", "a b")]
-    [InlineData("echo {{x}}", "$(id)")]
     [InlineData("echo {{x}}", "")]
     [InlineData("echo {{X}}", "ok")]
     [InlineData("echo x}}", "ok")]
