@@ -50,7 +50,7 @@ public sealed class WorkspacePage : ContentPage
  async Task<string?> SignInAsync()
  {
   using var cancellation=new CancellationTokenSource(); signIn=cancellation; status.Text="Complete sign-in in your browser, or choose Cancel sign-in.";
-  try { return await TeamLoginPage.ShowAsync(Navigation,cancellation.Token); }
+  try { return await TeamLoginPage.ShowAsync(Navigation,cancellation.Token)??throw new OperationCanceledException(); }
   catch(OperationCanceledException){status.Text="Sign-in canceled. You can retry.";return null;}
   finally { signIn=null; }
  }
