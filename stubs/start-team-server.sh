@@ -6,12 +6,14 @@
 # Safe to run again: existing certificates are kept and a running server is left running.
 # `start-team-server.sh stop` stops it. Settings: DRAVONOR_TEAMSERVER_PORT (default 8443),
 # DRAVONOR_TEAMSERVER_DIR (state: certificates, log, PID; default /var/lib/dravonor-teamserver) and
-# the other DRAVONOR_TEAMSERVER_* variables Program.cs reads.
+# the other DRAVONOR_TEAMSERVER_* variables Program.cs reads. It writes the server's URL as
+# URL=... to DRAVONOR_TEAMSERVER_SETTINGS (default /tmp/dravonor-teamserver/settings) for the tests.
 set -euo pipefail
 export DRAVONOR_TEAMSERVER_PORT="${DRAVONOR_TEAMSERVER_PORT:-8443}"
 dir="${DRAVONOR_TEAMSERVER_DIR:-/var/lib/dravonor-teamserver}"
 project="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)/Dravonor.TeamServer"
 url="https://127.0.0.1:$DRAVONOR_TEAMSERVER_PORT/.well-known/openid-configuration"
+settings="${DRAVONOR_TEAMSERVER_SETTINGS:-/tmp/dravonor-teamserver/settings}"
 running() { [[ -f "$dir/server.pid" ]] && kill -0 "$(cat "$dir/server.pid")" 2>/dev/null; }
 
 if [[ "${1:-}" == stop ]]; then
@@ -42,6 +44,7 @@ if ! cmp -s "$dir/ca.crt" /usr/local/share/ca-certificates/dravonor-teamserver-c
   update-ca-certificates
 fi
 
+mkdir -p "$(dirname "$settings")" && echo "URL=https://127.0.0.1:$DRAVONOR_TEAMSERVER_PORT" >"$settings"
 if running; then echo "Team server already running (PID $(cat "$dir/server.pid")): $url"; exit 0; fi
 dotnet build -c Release -nologo -v q "$project" >"$dir/build.log" 2>&1 || { cat "$dir/build.log" >&2; exit 1; }
 DRAVONOR_TEAMSERVER_CERT="$dir/server.crt" DRAVONOR_TEAMSERVER_KEY="$dir/server.key" \

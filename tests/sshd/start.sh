@@ -46,6 +46,8 @@ Port $PROMPT_PORT
 HostKey $DIR/host_ed25519
 PidFile $DIR/sshd.pid
 UsePAM yes
+# PAM's pam_motd already prints the message of the day, as in Debian's own sshd_config.
+PrintMotd no
 PasswordAuthentication yes
 PubkeyAuthentication yes
 KbdInteractiveAuthentication yes

@@ -12,7 +12,7 @@ namespace Dravonor.Tests.Ssh;
 public class SshServerTests
 {
     // No server, no settings: every test here fails rather than skips.
-    static readonly Dictionary<string, string> Settings = File.ReadAllLines(
+    internal static readonly Dictionary<string, string> Settings = File.ReadAllLines(
             Environment.GetEnvironmentVariable("DRAVONOR_TEST_SSH_SETTINGS") ?? "/tmp/dravonor-sshd/settings")
         .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
     static readonly Credential Password = new(Guid.NewGuid(), "password", Settings["PASSWORD"]);
