@@ -13,9 +13,7 @@ namespace Dravonor.Tests.App;
 public class TerminalJobTests(AppHost app) : IDisposable
 {
     static readonly Dictionary<string, string> Ssh = SshServerTests.Settings;
-    static readonly string TeamServer = File.ReadAllLines(
-            Environment.GetEnvironmentVariable("DRAVONOR_TEAMSERVER_SETTINGS") ?? "/tmp/dravonor-teamserver/settings")
-        .Single(line => line.StartsWith("URL=", StringComparison.Ordinal))[4..];
+    static readonly string TeamServer = WorkspaceJobTests.Server;
     string screen = "";
 
     string Do(params string[] lines)
