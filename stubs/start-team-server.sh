@@ -4,9 +4,8 @@
 # for 127.0.0.1/localhost and adds the CA to the machine's trust store (update-ca-certificates),
 # then builds and starts the server in the background and waits until it answers.
 # Safe to run again: existing certificates are kept and a running server is left running.
-# `start-team-server.sh stop` stops it. Settings: DRAVONOR_TEAMSERVER_PORT (default 8443),
-# DRAVONOR_TEAMSERVER_DIR (state: certificates, log, PID; default /var/lib/dravonor-teamserver) and
-# the other DRAVONOR_TEAMSERVER_* variables Program.cs reads. It writes the server's URL as
+# `start-team-server.sh stop` stops it. Settings: DRAVONOR_TEAMSERVER_PORT (default 8443) and
+# DRAVONOR_TEAMSERVER_DIR (state: certificates, log, PID; default /var/lib/dravonor-teamserver). It writes the server's URL as
 # URL=... to DRAVONOR_TEAMSERVER_SETTINGS (default /tmp/dravonor-teamserver/settings) for the tests.
 set -euo pipefail
 export DRAVONOR_TEAMSERVER_PORT="${DRAVONOR_TEAMSERVER_PORT:-8443}"

@@ -18,14 +18,7 @@ public sealed class SftpSession : IAsyncDisposable
         // WaitAsync lets the caller stop waiting, but the connection may still finish in the
         // background.
         var connect = Task.Run(() => new SftpSession(SshClientFactory.Create(host, credential, jump, interaction)), CancellationToken.None);
-        try { await connect.WaitAsync(ct).ConfigureAwait(false); }
-        catch (OperationCanceledException)
-        {
-            // A connect that still finishes after the caller stopped waiting is closed, not leaked.
-            _ = connect.ContinueWith(done => done.Result.DisposeAsync(), CancellationToken.None,
-                TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
-            throw;
-        }
+        await connect.WaitAsync(ct).ConfigureAwait(false);
         // Safe to read Result here because WaitAsync returned only after the task completed
         // successfully.
         return connect.Result;

@@ -188,11 +188,9 @@ public sealed class WorkspacePage : ContentPage
   var values=await new InputPage(proto==ConnectionProtocol.Ssh?"SSH host":"RDP host · Windows prompts for credentials",fields).ShowAsync(Navigation);if(values is null)return;
   if(!int.TryParse(values[2],out var port))throw new ArgumentException("Port must be a number.");
   // An SSH host reuses its credential id or gets a new one. An RDP host stores no credential. A key
-  // credential left without a password, or an unchanged password, is kept as it is; a new password
-  // for a credential other hosts share gives this host a credential of its own.
-  var keep=credential is not null&&(credential.Kind==CredentialKind.PrivateKey?values.Length>4&&values[4]=="":values.Length>4&&credential.Password==values[4]);
-  var shared=credential is not null&&workspace.Hosts.Any(h=>h.Id!=host?.Id&&h.CredentialId==credential.Id);
-  var parent=await ChooseGroupAsync();var credentialId=proto==ConnectionProtocol.Ssh?(keep||!shared?credential?.Id:null)??Guid.NewGuid():null as Guid?;
+  // credential left without a password is kept as it is.
+  var keep=credential?.Kind==CredentialKind.PrivateKey&&values.Length>4&&values[4]=="";
+  var parent=await ChooseGroupAsync();var credentialId=proto==ConnectionProtocol.Ssh?credential?.Id??Guid.NewGuid():null as Guid?;
   var next=new Host(host?.Id??Guid.NewGuid(),values[0],values[1],port,values[3],proto,parent,credentialId,proto==ConnectionProtocol.Ssh?values[5]:null,proto==ConnectionProtocol.Ssh?host?.JumpHostId:null);
   // The host's old credential is dropped unless another host still points to it. For example, a
   // host switched from SSH to RDP loses its credential if no other host shares it.

@@ -23,15 +23,13 @@ public sealed class OAuthProtocolException(string message) : Exception(message);
 /// </summary>
 public sealed class PendingAuthorization
 {
-    internal PendingAuthorization(Uri authorizationUri, Uri callback, string state, string nonce,
-        string codeVerifier, string issuer, Uri tokenEndpoint, string clientId)
+    internal PendingAuthorization(Uri authorizationUri, Uri callback, string state,
+        string codeVerifier, Uri tokenEndpoint, string clientId)
     {
         AuthorizationUri = authorizationUri;
         Callback = callback;
         State = state;
-        Nonce = nonce;
         CodeVerifier = codeVerifier;
-        Issuer = issuer;
         TokenEndpoint = tokenEndpoint;
         ClientId = clientId;
     }
@@ -39,9 +37,7 @@ public sealed class PendingAuthorization
     public Uri AuthorizationUri { get; }
     public Uri Callback { get; }
     internal string State { get; }
-    internal string Nonce { get; }
     internal string CodeVerifier { get; }
-    internal string Issuer { get; }
     internal Uri TokenEndpoint { get; }
     internal string ClientId { get; }
 }
@@ -79,7 +75,6 @@ public sealed class OAuthPkceClient(HttpClient http)
     public PendingAuthorization BeginAuthorization(OidcConfiguration configuration, OidcDiscovery discovery, Uri redirectUri)
     {
         var state = RandomText();
-        var nonce = RandomText();
         var verifier = RandomText();
         var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         var scope = string.Join(' ', configuration.Scope.Split(' ', StringSplitOptions.RemoveEmptyEntries)
@@ -91,7 +86,7 @@ public sealed class OAuthPkceClient(HttpClient http)
             new("redirect_uri", redirectUri.AbsoluteUri),
             new("scope", scope),
             new("state", state),
-            new("nonce", nonce),
+            new("nonce", RandomText()),
             new("code_challenge", challenge),
             new("code_challenge_method", "S256"),
         };
@@ -102,7 +97,7 @@ public sealed class OAuthPkceClient(HttpClient http)
             Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
         return new PendingAuthorization(
             new Uri(endpoint + (endpoint.Contains('?') ? "&" : "?") + query), redirectUri,
-            state, nonce, verifier, discovery.Issuer, discovery.TokenEndpoint, configuration.ClientId);
+            state, verifier, discovery.TokenEndpoint, configuration.ClientId);
     }
 
     /// <summary>
@@ -119,10 +114,7 @@ public sealed class OAuthPkceClient(HttpClient http)
         foreach (var pair in callback.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var split = pair.IndexOf('=');
-            var name = Decode(split < 0 ? pair : pair[..split]);
-            // A parameter sent twice is ambiguous, so the whole response is refused.
-            if (!values.TryAdd(name, split < 0 ? "" : Decode(pair[(split + 1)..])))
-                throw new OAuthProtocolException("The sign-in response repeats a parameter.");
+            values[Decode(split < 0 ? pair : pair[..split])] = split < 0 ? "" : Decode(pair[(split + 1)..]);
         }
         if (values.TryGetValue("error", out var error))
             throw new OAuthProtocolException(values.TryGetValue("error_description", out var description)
@@ -130,17 +122,13 @@ public sealed class OAuthPkceClient(HttpClient http)
                 : $"Sign-in failed ({error}).");
         if (!values.TryGetValue("state", out var state) || state != pending.State)
             throw new OAuthProtocolException("The sign-in response does not belong to this sign-in.");
-        // RFC 9207: a provider that names itself must be the one this sign-in started with.
-        if (values.TryGetValue("iss", out var issuer) && issuer != pending.Issuer)
-            throw new OAuthProtocolException("The sign-in response comes from another issuer.");
         if (!values.TryGetValue("code", out var code) || code.Length == 0)
             throw new OAuthProtocolException("The sign-in response carries no authorization code.");
         return values;
     }
 
     /// <summary>
-    /// Exchanges the callback's code with the PKCE verifier; an ID token in the reply must name
-    /// this issuer, client and nonce.
+    /// Exchanges the callback's code with the PKCE verifier.
     /// </summary>
     public async Task<OAuthTokens> CompleteAsync(PendingAuthorization pending, Uri callback, CancellationToken ct)
     {
@@ -151,7 +139,6 @@ public sealed class OAuthPkceClient(HttpClient http)
             new("redirect_uri", pending.Callback.AbsoluteUri),
             new("client_id", pending.ClientId),
             new("code_verifier", pending.CodeVerifier));
-        CheckIdToken(pending, Text(document.RootElement, "id_token"));
         return Tokens(document.RootElement, "");
     }
 
@@ -216,46 +203,11 @@ public sealed class OAuthPkceClient(HttpClient http)
             throw new OAuthProtocolException("The identity provider sent no access token.");
         long seconds = 0;
         if (root.TryGetProperty("expires_in", out var expires)
-            && !(expires.ValueKind == JsonValueKind.Number && expires.TryGetInt64(out seconds))
-            && !(expires.ValueKind == JsonValueKind.String && long.TryParse(expires.GetString(), out seconds)))
+            && !(expires.ValueKind == JsonValueKind.Number && expires.TryGetInt64(out seconds)))
             throw new OAuthProtocolException("The identity provider sent an unreadable token lifetime.");
         var refresh = Text(root, "refresh_token");
         return new OAuthTokens(access, string.IsNullOrEmpty(refresh) ? previousRefreshToken : refresh,
-            seconds > 0 ? DateTimeOffset.UtcNow.AddSeconds(Math.Min(seconds, 10L * 365 * 24 * 3600)) : DateTimeOffset.MaxValue);
-    }
-
-    /// <summary>
-    /// The ID token comes straight from the HTTPS token endpoint, so TLS vouches for its origin
-    /// (OpenID Connect Core 3.1.3.7); its claims must still name this sign-in.
-    /// </summary>
-    static void CheckIdToken(PendingAuthorization pending, string? idToken)
-    {
-        // Only the access and refresh tokens are used, so a reply without an ID token is accepted.
-        if (idToken is null)
-            return;
-        var parts = idToken.Split('.');
-        if (parts.Length != 3)
-            throw new OAuthProtocolException("The identity provider sent no valid ID token.");
-        JsonDocument claims;
-        try
-        {
-            claims = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
-        }
-        catch (Exception exception) when (exception is FormatException or JsonException)
-        {
-            throw new OAuthProtocolException("The identity provider sent no valid ID token.");
-        }
-        using (claims)
-        {
-            var root = claims.RootElement;
-            var audience = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("aud", out var aud)
-                ? aud.ValueKind == JsonValueKind.Array
-                    ? aud.EnumerateArray().Any(a => a.ValueKind == JsonValueKind.String && a.GetString() == pending.ClientId)
-                    : aud.ValueKind == JsonValueKind.String && aud.GetString() == pending.ClientId
-                : false;
-            if (!audience || Text(root, "iss") != pending.Issuer || Text(root, "nonce") != pending.Nonce)
-                throw new OAuthProtocolException("The ID token does not belong to this sign-in.");
-        }
+            seconds > 0 ? DateTimeOffset.UtcNow.AddSeconds(seconds) : DateTimeOffset.MaxValue);
     }
 
     static Uri RequireHttps(string? value, string what)

@@ -1,9 +1,8 @@
 // Stand-in for the team's server host: one HTTPS process on 127.0.0.1 serving the vault API the
 // app syncs with (VaultServer.cs) and the OpenID Connect provider it signs in with (SignInProvider.cs).
 // Settings come from the command line (--port 8443) or DRAVONOR_TEAMSERVER_* environment variables:
-// PORT (default 8443), CERT and KEY (PEM files, required), ISSUER (default https://127.0.0.1:PORT),
-// CLIENTID (default dravonor-native), REDIRECTURIS (';'-separated), TOKENLIFETIME (seconds, default
-// 3600) and STORE (optional JSON file that keeps the vaults across restarts).
+// PORT (default 8443), CERT and KEY (PEM files, required). The issuer is https://127.0.0.1:PORT, the
+// client dravonor-native with the app's two redirect URIs, and tokens last an hour.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Dravonor.TeamServer;
@@ -19,13 +18,9 @@ string key = config["Key"] ?? throw new ArgumentException("Set --key to the cert
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port,
     listen => listen.UseHttps(X509Certificate2.CreateFromPemFile(cert, key))));
 
-var provider = new SignInProvider(
-    (config["Issuer"] ?? $"https://127.0.0.1:{port}").TrimEnd('/'),
-    config["ClientId"] ?? "dravonor-native",
-    (config["RedirectUris"] ?? "net.dravonor.manager://auth/callback;http://127.0.0.1:8400/callback")
-        .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-    TimeSpan.FromSeconds(config.GetValue("TokenLifetime", 3600)));
+var provider = new SignInProvider($"https://127.0.0.1:{port}", "dravonor-native",
+    ["net.dravonor.manager://auth/callback", "http://127.0.0.1:8400/callback"], TimeSpan.FromHours(1));
 var app = builder.Build();
 provider.Map(app);
-new VaultServer(config["Store"], provider).Map(app);
+new VaultServer(provider).Map(app);
 app.Run();

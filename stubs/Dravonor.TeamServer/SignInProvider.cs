@@ -1,4 +1,4 @@
-// Stand-in for the team's OpenID Connect identity provider (GAPS 2.3): discovery, an authorization
+// Stand-in for the team's OpenID Connect identity provider: discovery, an authorization
 // endpoint that signs in one fixed test user without a form, and a token endpoint for the
 // authorization-code grant with PKCE S256 and the refresh-token grant. It knows one public client
 // and its registered redirect URIs. Tokens are random opaque strings kept in memory; no id_token
@@ -70,7 +70,7 @@ public sealed class SignInProvider(string issuer, string clientId, string[] redi
         switch (Get("grant_type"))
         {
             case "authorization_code":
-                // Removed before any check, so a code is used at most once even when the exchange fails.
+                // Removed before the grant's checks, so a code is used at most once even when the exchange fails.
                 if (!codes.TryRemove(Get("code"), out var grant) || grant.ExpiresAt < DateTimeOffset.UtcNow ||
                     grant.ClientId != Get("client_id") || grant.RedirectUri != Get("redirect_uri"))
                     return Error("invalid_grant");

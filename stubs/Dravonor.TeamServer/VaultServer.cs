@@ -1,19 +1,17 @@
-// Stand-in for the team's vault server (GAPS 2.1): GET and PUT of /api/workspaces/{id}/vault with
+// Stand-in for the team's vault server: GET and PUT of /api/workspaces/{id}/vault with
 // optimistic revisions. It keeps each workspace's encrypted envelope exactly as the client sent it
 // and never decrypts it. Every request needs a Bearer access token issued by SignInProvider.
-// The vaults live in memory, and in a JSON file too when a store path is given.
+// The vaults live in memory.
 using System.Text.Json;
 
 namespace Dravonor.TeamServer;
 
-public sealed class VaultServer(string? storePath, SignInProvider provider)
+public sealed class VaultServer(SignInProvider provider)
 {
     public sealed record Snapshot(long Revision, JsonElement? Envelope);
     public sealed record Write(long? ExpectedRevision, JsonElement? Envelope);
 
-    private readonly Dictionary<Guid, Snapshot> vaults = storePath is not null && File.Exists(storePath)
-        ? JsonSerializer.Deserialize<Dictionary<Guid, Snapshot>>(File.ReadAllText(storePath))!
-        : [];
+    private readonly Dictionary<Guid, Snapshot> vaults = [];
 
     public void Map(WebApplication app)
     {
@@ -39,7 +37,6 @@ public sealed class VaultServer(string? storePath, SignInProvider provider)
                 // Another device saved first: nothing is stored and the client must reload.
                 if (expected != current.Revision) return Results.Conflict();
                 vaults[id] = new Snapshot(current.Revision + 1, envelope.Clone());
-                if (storePath is not null) File.WriteAllText(storePath, JsonSerializer.Serialize(vaults));
                 return Results.Json(new { revision = current.Revision + 1 });
             }
         });

@@ -19,7 +19,7 @@ public class OAuthTests
         Assert.Equal("abc", OAuthPkceClient.ValidateResponse(pending, new Uri($"{callback}?code=abc&state={state}"), true)["code"]);
 
         foreach (var refused in new[] { $"{callback}?code=abc&state=other", $"{callback}?error=access_denied&state={state}", $"{callback}?state={state}",
-                                        $"net.dravonor.manager://auth/other?code=abc&state={state}", $"{callback}?code=abc&code=def&state={state}" })
+                                        $"net.dravonor.manager://auth/other?code=abc&state={state}" })
             Assert.Throws<OAuthProtocolException>(() => OAuthPkceClient.ValidateResponse(pending, new Uri(refused), true));
     }
 }
