@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Dravonor.Ssh;
 using Dravonor.Tests.Ssh;
 
 namespace Dravonor.Tests.App;
@@ -23,14 +24,17 @@ public class TerminalJobTests(AppHost app) : IDisposable
     }
 
     /// <summary>Lets async work run until the screen matches the pattern.</summary>
-    string Until(string pattern, int seconds = 20)
+    string Until(string pattern)
     {
-        for (var clock = Stopwatch.StartNew(); !Regex.IsMatch(Do("wait 100"), pattern, RegexOptions.Multiline) && clock.Elapsed.TotalSeconds < seconds;) { }
+        for (var clock = Stopwatch.StartNew(); !Regex.IsMatch(Do("wait 100"), pattern, RegexOptions.Multiline) && clock.Elapsed < AppHost.Deadline;) { }
         Assert.Matches(new Regex(pattern, RegexOptions.Multiline), screen);
         return screen;
     }
 
     string Click(string text) => Do("click " + AppHost.Number(screen, text));
+
+    /// <summary>Sends the typed text and waits until the page has sent it and emptied the field.</summary>
+    string Send(string button) { Click(button); return Until(@"^\[1\] Type text, then Enter to send a line: $"); }
 
     /// <summary>The number of the check box before a label.</summary>
     string Box(string label) => Regex.Match(screen, $@"^\[(\d+)\] \[[ x]\]\n{Regex.Escape(label)}", RegexOptions.Multiline).Groups[1].Value;
@@ -64,16 +68,10 @@ public class TerminalJobTests(AppHost app) : IDisposable
     void AddSshHost(string name, string password, string pin) =>
         AddHost("SSH", name, Ssh["HOST"], Ssh["PORT"], Ssh["USER"], password, pin);
 
-    /// <summary>Leaves the app as it starts: on its workspace, locked.</summary>
-    public void Dispose()
-    {
-        for (var i = 0; i < 5 && !Do("show").StartsWith("== DRAVONOR · Team workspace =="); i++)
-            Do(screen.StartsWith("ALERT") ? "accept" : screen.StartsWith("ACTION SHEET") ? "Cancel" : "back");
-        Click("Lock");
-    }
+    public void Dispose() => app.Reset();
 
     [Fact]
-    public void TerminalShowsTheShellTakesInputAndKeysAndClosesOnLeaving()
+    public async Task TerminalShowsTheShellTakesInputAndKeysAndClosesOnLeaving()
     {
         UnlockNewVault();
         AddSshHost("shell", Ssh["PASSWORD"], Ssh["PIN"]);
@@ -82,23 +80,27 @@ public class TerminalJobTests(AppHost app) : IDisposable
 
         // Send text without Enter, arrow back over "c", insert "b", then Send line with an empty field.
         Do("set 1 echo ac-");
-        Click("Send text"); Click("←"); Click("←");
-        Do("set 1 b"); Click("Send text"); Click("Send line");
+        Send("Send text"); Click("←"); Click("←");
+        Do("set 1 b"); Send("Send text"); Send("Send line");
         Until("^abc-$");
-        Do("set 1 sleep 30"); Click("Send line");
+        Do("set 1 sleep 30"); Send("Send line");
+        Until(@"\$ sleep 30$");
         Click("Ctrl+C");
-        Do("set 1 echo $((6*7)) pid-$$x"); Click("Send text"); Click("Backspace"); Click("Send line");
+        Do("set 1 echo $((6*7)) pid-$$x"); Send("Send text"); Click("Backspace"); Send("Send line");
         var pid = int.Parse(Regex.Match(Until(@"^42 pid-\d+$"), @"^42 pid-(\d+)$", RegexOptions.Multiline).Groups[1].Value);
 
         Do("check " + Box("Hide typing"), "set 1 secret");
         Assert.Matches(@"(?m)^\[1\] Type text, then Enter to send a line: \*{6}$", screen);
-        Click("Send line");
+        Send("Send line");
         Until("secret: command not found$");
 
         // Leaving the page ends the remote shell.
+        async Task<bool> Alive() => (await new SshCommandRunner().RunAsync(SshServerTests.HostFor(SshServerTests.Password),
+            SshServerTests.Password, $"kill -0 {pid}", default)).ExitCode == 0;
+        Assert.True(await Alive());
         Assert.StartsWith("== DRAVONOR · Team workspace ==", Do("back"));
-        for (var clock = Stopwatch.StartNew(); Directory.Exists($"/proc/{pid}") && clock.Elapsed.TotalSeconds < 10;) Thread.Sleep(100);
-        Assert.False(Directory.Exists($"/proc/{pid}"), "the shell outlived the page");
+        for (var clock = Stopwatch.StartNew(); await Alive() && clock.Elapsed < AppHost.Deadline;) await Task.Delay(100);
+        Assert.False(await Alive(), "the shell outlived the page");
 
         // Another server key ends the connection before sign-in; the page says so.
         AddSshHost("wrongkey", Ssh["PASSWORD"], "SHA256:" + new string('A', 43));
@@ -126,7 +128,7 @@ public class TerminalJobTests(AppHost app) : IDisposable
         Click("Review and run");
         Do("accept", "wait 1000");
         Click("Cancel execution");
-        Until("^Canceled. Commands already sent may still run remotely.$", 10);
+        Until("^Canceled. Commands already sent may still run remotely.$");
     }
 
     [Fact]

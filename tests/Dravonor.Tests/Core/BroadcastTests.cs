@@ -74,15 +74,18 @@ public class BroadcastTests
 
         broadcast.Arm([new Session().Target("a") with { BeginOutputWait = null }]);
         await Assert.ThrowsAsync<InvalidOperationException>(() => broadcast.SendSequenceAsync(steps));
-        using var cts = new CancellationTokenSource(30);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => broadcast.SendSequenceAsync([new(MacroStepKind.Delay, "", 10_000)], cts.Token));
+        using var cts = new CancellationTokenSource();
+        var sequence = broadcast.SendSequenceAsync([new(MacroStepKind.Delay, "", 10_000)], cts.Token);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => sequence);
         Assert.False(broadcast.IsArmed);
     }
 
     [Fact]
     public void TargetSelectionCountsOnlyConnectedTargetsAndChangesTheMatchingOnes()
     {
-        TerminalSelectionEntry a = new(Guid.NewGuid(), "web-1", true, true), b = new(Guid.NewGuid(), "web-2", true, false), c = new(Guid.NewGuid(), "db", false, true);
+        TerminalSelectionEntry a = new(Guid.Parse("11111111-1111-1111-1111-111111111111"), "web-1", true, true),
+            b = new(Guid.Parse("22222222-2222-2222-2222-222222222222"), "web-2", true, false), c = new(Guid.Parse("33333333-3333-3333-3333-333333333333"), "db", false, true);
         var selection = new TerminalTargetSelection([a, b, c]);
         Assert.Equal((2, 1, 1), (selection.ConnectedCount, selection.IncludedCount, selection.UnavailableCount));
         Assert.Equal([a, b], selection.Matching(" WEB "));

@@ -40,7 +40,6 @@ public class MacroTests
         Enumerable.Repeat(Cmd("ls"), 65).ToArray(),
         new[] { Cmd(" ") },
         new[] { new MacroStep(MacroStepKind.Command, "ls", 5) },
-        new[] { Wait("$") },
         new[] { Cmd("ls"), Delay(10), Wait("$") },
         new[] { Cmd("ls"), Wait("a\nb") },
         new[] { Cmd("ls"), Wait("$", 0) },

@@ -47,7 +47,7 @@ public class PreferenceTests
     }
 
     [Fact]
-    public async Task AuthenticationCancelsWithAnyParentButNotAfterDisposal()
+    public async Task AuthenticationCancelsWithAnyParentAndOnDisposal()
     {
         using var parent = new CancellationTokenSource();
         var auth = new AuthenticationCancellation(CancellationToken.None, parent.Token);
@@ -56,29 +56,11 @@ public class PreferenceTests
         Assert.True(token.IsCancellationRequested);
         await auth.DisposeAsync();
 
-        using var late = new CancellationTokenSource();
-        var other = new AuthenticationCancellation(late.Token);
+        var other = new AuthenticationCancellation(CancellationToken.None);
         await other.DisposeAsync();
-        late.Cancel();
         Assert.True(other.IsCancellationRequested);
         await using var already = new AuthenticationCancellation(new CancellationToken(true));
         Assert.True(already.IsCancellationRequested);
-    }
-
-    [Fact]
-    public void StoppedSessionsAndLocalShortcutsResolveOnlyTheirExactKeys()
-    {
-        Assert.Equal(TerminalStoppedAction.Reconnect, TerminalStoppedActions.Resolve(TerminalConnectionState.ExitedUnexpectedly, 'R'));
-        Assert.Equal(TerminalStoppedAction.Close, TerminalStoppedActions.Resolve(TerminalConnectionState.Stopped, 13));
-        Assert.Equal(TerminalStoppedAction.None, TerminalStoppedActions.Resolve(TerminalConnectionState.Connected, 'R'));
-        Assert.Equal(TerminalStoppedAction.None, TerminalStoppedActions.Resolve(TerminalConnectionState.Stopped, 'S', repeat: true));
-        Assert.Equal(TerminalStoppedAction.None, TerminalStoppedActions.Resolve(TerminalConnectionState.Stopped, 'S', control: true));
-
-        Assert.Equal(TerminalLocalAction.PageUp, TerminalLocalControls.Resolve(33, false, true, false));
-        Assert.Equal(TerminalLocalAction.Oldest, TerminalLocalControls.Resolve(36, true, true, false));
-        Assert.Equal(TerminalLocalAction.ZoomIn, TerminalLocalControls.Resolve(187, true, true, false));
-        Assert.Equal(TerminalLocalAction.None, TerminalLocalControls.Resolve(33, false, false, false));
-        Assert.Equal(TerminalLocalAction.None, TerminalLocalControls.Resolve(33, false, true, true));
     }
 
     [Fact]

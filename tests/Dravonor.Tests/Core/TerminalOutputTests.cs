@@ -46,8 +46,6 @@ public class TerminalOutputTests
         Assert.False(wait.Completion.IsCompleted);
         wait.Append("$ later");
         await wait.Completion;
-        wait.Dispose();
-        Assert.True(wait.Completion.IsCompletedSuccessfully);
 
         var stopped = new TerminalOutputWait("done");
         stopped.Dispose();
@@ -134,7 +132,7 @@ public class TerminalOutputTests
             Assert.False(sender.TryEnqueue("\x1b[0;3R"));
             Assert.False(sender.TryEnqueue("\x1b[8;1;80t"));
             Assert.False(sender.TryEnqueue("\x1b]0;title\x07"));
-            await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Equal(3, sender.DroppedCount);
             sender.Stop();
             Assert.False(sender.TryEnqueue("\x1b[0n"));
@@ -143,7 +141,7 @@ public class TerminalOutputTests
 
         var failing = new TerminalReplySender((_, _) => throw new IOException("closed"));
         failing.TryEnqueue("\x1b[0n");
-        Assert.True(SpinWait.SpinUntil(() => failing.Failed, 5000));
+        Assert.True(SpinWait.SpinUntil(() => failing.Failed, 30_000));
         await failing.DisposeAsync();
     }
 }

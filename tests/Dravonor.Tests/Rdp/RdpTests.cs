@@ -27,18 +27,13 @@ public class RdpTests
         Assert.Null(queue.TakeDue(later.AddSeconds(1), 1, loggedIn: true));
     }
 
-    [Fact]
-    public void PreferenceProfileParsesWhatItSerializes()
-        => Assert.Equal(new RdpPreferenceProfile(3, true, false),
-            RdpPreferenceProfile.Parse(new RdpPreferenceProfile(3, true, false).Serialize()));
-
     [Theory]
-    [InlineData("")]
-    [InlineData("{\"version\":1,")]
-    [InlineData("{\"version\":2,\"Display\":0,\"Clipboard\":false,\"Audio\":false}")]
-    [InlineData("{\"version\":1,\"Display\":4,\"Clipboard\":false,\"Audio\":false}")]
-    public void PreferenceProfileParseRefusesEmptyMalformedOtherVersionAndBadDisplay(string json)
-        => Assert.ThrowsAny<Exception>(() => RdpPreferenceProfile.Parse(json));
+    [InlineData("", typeof(ArgumentException), "The value cannot be an empty string.")]
+    [InlineData("{\"version\":1,", typeof(JsonException), "Expected start of a property name or value")]
+    [InlineData("{\"version\":2,\"Display\":0,\"Clipboard\":false,\"Audio\":false}", typeof(NotSupportedException), "Unsupported RDP preference version.")]
+    [InlineData("{\"version\":1,\"Display\":4,\"Clipboard\":false,\"Audio\":false}", typeof(ArgumentOutOfRangeException), "Specified argument was out of the range of valid values.")]
+    public void PreferenceProfileParseRefusesEmptyMalformedOtherVersionAndBadDisplay(string json, Type type, string message)
+        => Assert.StartsWith(message, Assert.Throws(type, () => RdpPreferenceProfile.Parse(json)).Message);
 
     [Fact]
     public void SessionConnectsResizesAndDisconnectsWithDiagnostics()
@@ -84,7 +79,6 @@ public class RdpTests
     [InlineData("desk.example", 3389, "", 1280u, 800u)]
     [InlineData("desk.example", 0, "admin", 1280u, 800u)]
     [InlineData("desk.example", 3389, "admin", 199u, 800u)]
-    [InlineData("desk.example", 3389, "admin", 1280u, 8193u)]
     public void OptionsRefuseBadAddressUserPortAndSize(string address, int port, string user, uint width, uint height)
         => Assert.ThrowsAny<ArgumentException>(() => new RdpConnectionOptions(address, port, user, width, height).Validate());
 

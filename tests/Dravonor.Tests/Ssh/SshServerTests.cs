@@ -15,10 +15,10 @@ public class SshServerTests
     internal static readonly Dictionary<string, string> Settings = File.ReadAllLines(
             Environment.GetEnvironmentVariable("DRAVONOR_TEST_SSH_SETTINGS") ?? "/tmp/dravonor-sshd/settings")
         .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
-    static readonly Credential Password = new(Guid.NewGuid(), "password", Settings["PASSWORD"]);
+    internal static readonly Credential Password = new(Guid.NewGuid(), "password", Settings["PASSWORD"]);
     readonly CancellationToken ct = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
 
-    static Host HostFor(Credential? credential, string? pin = null, string port = "PORT", Guid? jump = null) =>
+    internal static Host HostFor(Credential? credential, string? pin = null, string port = "PORT", Guid? jump = null) =>
         new(Guid.NewGuid(), "test", Settings["HOST"], int.Parse(Settings[port]), Settings["USER"],
             ConnectionProtocol.Ssh, null, credential?.Id, pin ?? Settings["PIN"], jump);
 
@@ -38,8 +38,7 @@ public class SshServerTests
         Assert.Equal(4, results.Length);
         foreach (var ok in new[] { byPassword, byKey })
             Assert.Equal((3, "out\n", "err\n"), results.Single(r => r.HostId == ok.Id) is var r ? (r.ExitCode, r.Output, r.Error) : default);
-        foreach (var bad in new[] { badPassword, badPin })
-            Assert.Matches(".", results.Single(r => r.HostId == bad.Id && r.ExitCode is null).Error);
+        Assert.Equal(["Permission denied (password).", "Host key could not be verified."], new[] { badPassword, badPin }.Select(bad => results.Single(r => r.HostId == bad.Id && r.ExitCode is null).Error));
     }
 
     [Fact]
@@ -99,6 +98,7 @@ public class SshServerTests
         Assert.Equal(0x180, changed.UnixPermissions & 0x1ff);
         await sftp.DeleteAsync(changed, ct);
         Assert.Equal(["unz"], (await sftp.ListAsync(root, ct)).Select(f => f.Name));
+        Assert.Equal(0, (await new SshCommandRunner().RunAsync(HostFor(Password), Password, $"rm -r '{root}'", ct)).ExitCode);
     }
 
     [Fact]
