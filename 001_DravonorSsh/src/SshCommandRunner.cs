@@ -30,7 +30,9 @@ public sealed class SshCommandRunner : ICommandRunner
         // on a full channel before exit.
         var stdout = ReadBoundedAsync(task.OutputStream, timeout);
         var stderr = ReadBoundedAsync(task.ExtendedOutputStream, timeout);
-        await task.ExecuteAsync(timeout.Token).ConfigureAwait(false);
+        // A cancel from the output limit reports the reader's IOException, not the cancellation.
+        try { await task.ExecuteAsync(timeout.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { await Task.WhenAll(stdout, stderr).ConfigureAwait(false); throw; }
         return new CommandResult(
             host.Id,
             task.ExitStatus,

@@ -101,6 +101,8 @@ internal sealed class SshAuthenticationAttempt
     {
         // SSH.NET raises prompts on its own thread and reports a throw as a failed authentication.
         if (interaction is null) throw new InvalidOperationException("The server asked for sign-in prompts.");
+        // OpenSSH's PAM ends sign-in with a request that has no prompts; it is answered without asking.
+        if (e.Prompts.Count == 0) return;
         var challenge = new SshAuthenticationChallenge(
             new SshAuthenticationHost(host.Id, host.Name, host.Address, host.Port, host.Username, host.HostKeySha256 ?? "", role),
             e.Instruction, e.Prompts.Select(p => new SshAuthenticationPrompt(p.Id, p.Request, p.IsEchoed)).ToArray());
@@ -110,13 +112,12 @@ internal sealed class SshAuthenticationAttempt
         for (var i = 0; i < answers.Count; i++) e.Prompts[i].Response = answers[i];
     }
 
-    /// <summary>Cancels an open prompt and releases the method; later calls do nothing.</summary>
+    /// <summary>Cancels an open prompt; later calls do nothing. The method is not disposed: SSH.NET's prompt thread may still use it.</summary>
     public void Retire()
     {
         if (Interlocked.Exchange(ref retired, 1) != 0) return;
         cancellation.Cancel();
         method.AuthenticationPrompt -= Prompt;
-        method.Dispose();
         cancellation.Dispose();
     }
 }

@@ -31,6 +31,8 @@ internal static partial class SshConnection
             client = Build(host, credential, interaction, role, bridge);
             // From here the client owns the bridge.
             bridge = null;
+            // The connect does not watch the token while a sign-in prompt is open, so it retires the prompt.
+            using var prompt = ct.Register(() => (client as OwnedSshClient)?.Authentication?.Retire());
             await client.ConnectAsync(ct).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
             return client;

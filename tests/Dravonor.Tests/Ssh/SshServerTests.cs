@@ -15,10 +15,10 @@ public class SshServerTests
     internal static readonly Dictionary<string, string> Settings = File.ReadAllLines(
             Environment.GetEnvironmentVariable("DRAVONOR_TEST_SSH_SETTINGS") ?? "/tmp/dravonor-sshd/settings")
         .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
-    static readonly Credential Password = new(Guid.NewGuid(), "password", Settings["PASSWORD"]);
+    internal static readonly Credential Password = new(Guid.NewGuid(), "password", Settings["PASSWORD"]);
     readonly CancellationToken ct = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
 
-    static Host HostFor(Credential? credential, string? pin = null, string port = "PORT", Guid? jump = null) =>
+    internal static Host HostFor(Credential? credential, string? pin = null, string port = "PORT", Guid? jump = null) =>
         new(Guid.NewGuid(), "test", Settings["HOST"], int.Parse(Settings[port]), Settings["USER"],
             ConnectionProtocol.Ssh, null, credential?.Id, pin ?? Settings["PIN"], jump);
 
