@@ -1,4 +1,5 @@
 using Dravonor.Ssh;
+using Renci.SshNet.Common;
 using static Dravonor.Tests.Ssh.SshServerTests;
 
 namespace Dravonor.Tests.Ssh;
@@ -23,7 +24,7 @@ public class SshSignInTests
             return [];
         });
         // The unanswered prompt is retired when the 15 s sign-in timeout disposes the client.
-        await Assert.ThrowsAnyAsync<Exception>(() => SftpSession.ConnectAsync(HostFor(null, port: "PROMPT_PORT"), null, ct, null, interaction));
+        await Assert.ThrowsAsync<SshOperationTimeoutException>(() => SftpSession.ConnectAsync(HostFor(null, port: "PROMPT_PORT"), null, ct, null, interaction));
         await closed.Task.WaitAsync(ct);
         // SSH.NET's prompt thread carries on just after the handler closes.
         await Task.Delay(1000);
