@@ -56,7 +56,7 @@ public class PreferenceTests
         Assert.True(token.IsCancellationRequested);
         await auth.DisposeAsync();
 
-        var other = new AuthenticationCancellation(CancellationToken.None);
+        var other = new AuthenticationCancellation();
         await other.DisposeAsync();
         Assert.True(other.IsCancellationRequested);
         await using var already = new AuthenticationCancellation(new CancellationToken(true));
