@@ -15,10 +15,15 @@ public sealed class SftpSession : IAsyncDisposable
         CancellationToken ct = default, SshJumpRoute? jump = null, SshAuthenticationInteraction? interaction = null)
     {
         // The connect runs on a pool thread with no token so it cannot be torn down midway;
-        // WaitAsync lets the caller stop waiting, but the connection may still finish in the
-        // background.
+        // WaitAsync lets the caller stop waiting, and a connection that still finishes in the
+        // background is then disposed.
         var connect = Task.Run(() => new SftpSession(SshClientFactory.Create(host, credential, jump, interaction)), CancellationToken.None);
-        await connect.WaitAsync(ct).ConfigureAwait(false);
+        try { await connect.WaitAsync(ct).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            _ = connect.ContinueWith(done => done.Result.DisposeCore(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            throw;
+        }
         // Safe to read Result here because WaitAsync returned only after the task completed
         // successfully.
         return connect.Result;

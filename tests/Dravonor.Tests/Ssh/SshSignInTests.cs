@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Dravonor.Ssh;
 using Renci.SshNet.Common;
 using static Dravonor.Tests.Ssh.SshServerTests;
@@ -45,6 +47,39 @@ public class SshSignInTests
         await opened.Task.WaitAsync(ct);
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => start.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task AFileConnectionThatFinishesAfterItsCancelIsClosed()
+    {
+        // A relay to the prompt port shows when the client closes its end.
+        using var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        var clientClosed = Task.Run(async () =>
+        {
+            using var client = await relay.AcceptTcpClientAsync(ct);
+            using var server = new TcpClient();
+            await server.ConnectAsync(Settings["HOST"], int.Parse(Settings["PROMPT_PORT"]), ct);
+            _ = server.GetStream().CopyToAsync(client.GetStream(), ct);
+            await client.GetStream().CopyToAsync(server.GetStream(), ct);
+        });
+        var opened = new TaskCompletionSource();
+        var answer = new TaskCompletionSource();
+        var interaction = new SshAuthenticationInteraction(async (challenge, _) =>
+        {
+            opened.SetResult();
+            await answer.Task;
+            return challenge.Prompts.Select(_ => Settings["PASSWORD"]).ToArray();
+        });
+        using var cancel = new CancellationTokenSource();
+        var host = HostFor(null, port: "PROMPT_PORT") with { Port = ((IPEndPoint)relay.LocalEndpoint).Port };
+        var connect = SftpSession.ConnectAsync(host, null, cancel.Token, null, interaction);
+        await opened.Task.WaitAsync(ct);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connect);
+        // The sign-in completes after the cancel; the connection it opens is closed.
+        answer.SetResult();
+        await clientClosed.WaitAsync(ct);
     }
 
     [Fact]
