@@ -283,7 +283,8 @@ public sealed class MacroParametersPage : ContentPage
 
     private async void WindowStopped(object? sender, EventArgs args)
     {
-        result = null;
+        // A stop after confirm keeps the confirmed plan: the first close decides the result.
+        if (!closing) result = null;
         await CloseAsync(null);
     }
     private void Unsubscribe()

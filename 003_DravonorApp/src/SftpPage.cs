@@ -1704,6 +1704,8 @@ public sealed class SftpPage : ContentPage
             var dismissal = authenticationDismissal;
             if (dismissal is not null) await dismissal;
             if (authentication is not null) await authentication.Dismissal;
+            // Releases the link to the caller's lifetime, as the not-shown path above does.
+            pageLifetime.Dispose();
         }
     }
 }

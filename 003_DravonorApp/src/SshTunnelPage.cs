@@ -1375,6 +1375,8 @@ public sealed partial class SshTunnelPage : ContentPage
             await CloseAsync();
             Clear();
             Unsubscribe();
+            // Releases the link to the caller's lifetime; a later CloseAsync only awaits the cleanup.
+            pageLifetime.Dispose();
         }
     }
 }

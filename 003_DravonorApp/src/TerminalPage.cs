@@ -148,8 +148,8 @@ public sealed class TerminalPage : ContentPage
             session = connected;
             status.Text = $"Connected · {host.Address}:{host.Port} · verified host key";
             // Sizes picked up before the session existed were only applied to the buffer; this
-            // sends the current size to the remote side too.
-            Resize();
+            // sends the current size to the remote side too, even when the buffer already has it.
+            Resize(connected: true);
             await foreach (var chunk in connected.ReadOutputAsync(lifetime.Token))
             {
                 lock (bufferGate)
@@ -248,7 +248,7 @@ public sealed class TerminalPage : ContentPage
             }
     }
 
-    private void Resize()
+    private void Resize(bool connected = false)
     {
         if (scroll.Width <= 0 || scroll.Height <= 0)
 			return;
@@ -258,8 +258,8 @@ public sealed class TerminalPage : ContentPage
         lock (bufferGate)
         {
             // Layout passes fire SizeChanged often; an unchanged grid size sends nothing to the
-            // remote side.
-            if (columns == buffer.Columns && rows == buffer.Rows)
+            // remote side, except just after connecting.
+            if (columns == buffer.Columns && rows == buffer.Rows && !connected)
 				return;
             buffer.Resize(columns, rows);
             dirty = true;

@@ -112,8 +112,8 @@ public sealed class TerminalView : ContentView
             session = opened;
             status.Text = $"Connected · {host.Address}:{host.Port} · verified host key";
             // Resize runs again now because size changes before connection only updated the local
-            // buffer; the session was null then.
-            Resize();
+            // buffer; the session was null then, so the size is sent even if the buffer has it.
+            Resize(connected: true);
             // Each chunk is only appended under the lock and marked dirty; the UI sees it on the
             // next timer tick, at most about 50 ms later, rather than once per chunk.
             await foreach (var chunk in opened.ReadOutputAsync(lifetime.Token))
@@ -242,7 +242,7 @@ public sealed class TerminalView : ContentView
         }
     }
 
-    private void Resize()
+    private void Resize(bool connected = false)
     {
         if (scroll.Width <= 0 || scroll.Height <= 0)
         {
@@ -254,8 +254,8 @@ public sealed class TerminalView : ContentView
         lock (bufferGate)
         {
             // Identical geometry returns early so repeated SizeChanged events don't send redundant
-            // remote resizes.
-            if (columns == buffer.Columns && rows == buffer.Rows)
+            // remote resizes, except the first one after connecting.
+            if (columns == buffer.Columns && rows == buffer.Rows && !connected)
             {
                 return;
             }

@@ -20,6 +20,6 @@ static class WorkspaceEditorLayout {
  /// <summary>Styles shared editor commands: Raised fill, or dark teal for the primary one, with Text colour.</summary>
  public static void Button(Button button, bool primary=false) {button.FontSize=13;button.Padding=new(12,5);button.MinimumHeightRequest=OperatingSystem.IsWindows()?34:44;button.CornerRadius=3;button.BackgroundColor=primary?Color.FromArgb("#276D65"):WorkspaceAppearance.Raised;button.TextColor=WorkspaceAppearance.Text;}
  /// <summary>Secondary command first, primary last, in a wrapping flex layout.</summary>
- public static View Actions(Button cancel, Button primary) { Button(cancel); Button(primary,true); cancel.Margin=new(0,0,8,4); primary.Margin=new(0,0,0,4); var row=new FlexLayout{Direction=Microsoft.Maui.Layouts.FlexDirection.Column,JustifyContent=Microsoft.Maui.Layouts.FlexJustify.SpaceBetween,Wrap=Microsoft.Maui.Layouts.FlexWrap.Wrap};row.Children.Add(cancel);row.Children.Add(primary);return row;}
+ public static View Actions(Button cancel, Button primary) { Button(cancel); Button(primary,true); cancel.Margin=new(0,0,8,4); primary.Margin=new(0,0,0,4); var row=new FlexLayout{Direction=Microsoft.Maui.Layouts.FlexDirection.Row,JustifyContent=Microsoft.Maui.Layouts.FlexJustify.SpaceBetween,Wrap=Microsoft.Maui.Layouts.FlexWrap.Wrap};row.Children.Add(cancel);row.Children.Add(primary);return row;}
 }
 }

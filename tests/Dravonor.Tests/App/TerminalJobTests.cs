@@ -3,6 +3,10 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Dravonor.Ssh;
 using Dravonor.Tests.Ssh;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
 
 namespace Dravonor.Tests.App;
 
@@ -70,13 +74,25 @@ public class TerminalJobTests(AppHost app) : IDisposable
 
     public void Dispose() => app.Reset();
 
+    /// <summary>Gives the open terminal's output area its size, as a platform's layout pass does.</summary>
+    static void LayOutTerminal(double width, double height) => Application.Current!.Dispatcher.DispatchAsync(() =>
+    {
+        IView scroll = ((Grid)((ContentPage)((NavigationPage)Application.Current.Windows[0].Page!).CurrentPage).Content).Children.OfType<ScrollView>().First();
+        scroll.Measure(width, height);
+        scroll.Arrange(new Rect(0, 0, width, height));
+    }).Wait();
+
     [Fact]
     public async Task TerminalShowsTheShellTakesInputAndKeysAndClosesOnLeaving()
     {
         UnlockNewVault();
         AddSshHost("shell", Ssh["PASSWORD"], Ssh["PIN"]);
         Do("click " + InRow("shell", "Open terminal"));
+        // Sized while connecting: 100 columns of 8.5 and 30 rows of 18 device-independent pixels.
+        LayOutTerminal(858, 546);
         Until(@"^Connected · (.*\n)+.*\$ ?$");
+        Do("set 1 stty size"); Send("Send line");
+        Until("^30 100$");
 
         // Send text without Enter, arrow back over "c", insert "b", then Send line with an empty field.
         Do("set 1 echo ac-");
