@@ -71,7 +71,7 @@ public sealed class MacroParametersPage : ContentPage
             var entry = new Entry
             {
                 Placeholder = name,
-                MaxLength = 1024,
+                MaxLength = MacroTemplate.MaximumValueCharacters,
                 IsSpellCheckEnabled = false,
                 IsTextPredictionEnabled = false,
                 TextColor = Colors.White

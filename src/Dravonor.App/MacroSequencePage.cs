@@ -157,7 +157,7 @@ public sealed class MacroSequencePage : ContentPage
     private void Add(MacroStep step)
     {
         // The limit is 64 steps. Duplicate step checks the same limit.
-        if (steps.Count >= 64) { error.Text = "A sequence supports at most 64 steps."; return; }
+        if (steps.Count >= MacroSequence.MaximumSteps) { error.Text = "A sequence supports at most 64 steps."; return; }
         selected = new Draft(step);
         steps.Add(selected);
         Render();
@@ -205,7 +205,7 @@ public sealed class MacroSequencePage : ContentPage
         // for commands.
         InputView input = current.Kind == MacroStepKind.Delay
             ? new Entry { Text = current.Text, Keyboard = Keyboard.Numeric, MaxLength = 5, TextColor = Colors.White }
-            : new Editor { Text = current.Text, HeightRequest = 180, MaxLength = current.Kind == MacroStepKind.WaitForOutput ? 256 : 32768, TextColor = Colors.White, BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("081321"), IsSpellCheckEnabled = false, IsTextPredictionEnabled = false };
+            : new Editor { Text = current.Text, HeightRequest = 180, MaxLength = current.Kind == MacroStepKind.WaitForOutput ? 256 : MacroSequence.MaximumCommandCharacters, TextColor = Colors.White, BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("081321"), IsSpellCheckEnabled = false, IsTextPredictionEnabled = false };
         // Updates the draft and its list label in place rather than calling Render, which would
         // rebuild this input while the user is typing. Any edit hides a stale preview.
         input.TextChanged += (_, _) =>
@@ -236,7 +236,7 @@ public sealed class MacroSequencePage : ContentPage
         actions.Add(Button("Duplicate step", () =>
         {
             if (revision != renderRevision) return;
-            if (steps.Count >= 64) { error.Text = "A sequence supports at most 64 steps."; return; }
+            if (steps.Count >= MacroSequence.MaximumSteps) { error.Text = "A sequence supports at most 64 steps."; return; }
             // The copy takes over the raw Text and Timeout strings, including any invalid input,
             // and is inserted right after the original.
             selected = new Draft(new MacroStep(current.Kind, "", 0)) { Text = current.Text, Timeout = current.Timeout };

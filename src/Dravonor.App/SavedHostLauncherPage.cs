@@ -15,7 +15,7 @@ namespace Dravonor.App;
 public sealed class SavedHostLauncherPage : ContentPage {
     SavedHostSearch? index;
     readonly CancellationToken lifetime;
-    readonly Entry query = new() { Placeholder = "Name, address, username or group", MaxLength = 200, IsSpellCheckEnabled = false, IsTextPredictionEnabled = false, TextColor = Colors.White };
+    readonly Entry query = new() { Placeholder = "Name, address, username or group", MaxLength = SavedHostSearch.MaximumQueryCharacters, IsSpellCheckEnabled = false, IsTextPredictionEnabled = false, TextColor = Colors.White };
     readonly VerticalStackLayout rows = new() { Spacing = 6 };
     readonly ScrollView resultViewport = new();
     readonly Picker protocol = new() { Title = "Protocol", TextColor = Colors.White };
@@ -118,7 +118,7 @@ public sealed class SavedHostLauncherPage : ContentPage {
         selected = Math.Clamp(selected, 0, Math.Max(0, matches.Count - 1));
         summary.Text = matches.Count == 0
             ? "No saved hosts match."
-            : $"Showing {matches.Count} matches (maximum {30}); refine your search for more specific results.";
+            : $"Showing {matches.Count} matches (maximum {SavedHostSearch.MaximumResults}); refine your search for more specific results.";
         if (matches.Count > 0) {
             var match = matches[selected];
             connect.IsEnabled = true;
