@@ -154,11 +154,11 @@ public sealed class SessionOutputSearchPage : ContentPage
         var search = SessionOutputSearch.Find(selectedSnapshots, query.Text ?? "", matchCase.IsChecked);
         // With MoreMatches set, 100 shown hits read as "100+ (first 100 shown) matches".
         summary.Text = string.IsNullOrEmpty(query.Text) ? "Enter text to search captured session output." : $"{search.Hits.Count}{(search.MoreMatches ? "+ (first 100 shown)" : "")} matches";
-        foreach (var result in search.Hits)
+        foreach (var hit in search.Hits)
         {
             var row = new Button
             {
-                Text = $"{result.Name} [{result.Id.ToString()[..8]}] · captured line {result.Line}\n{result.Preview}",
+                Text = $"{hit.Name} [{hit.Id.ToString()[..8]}] · captured line {hit.Line}\n{hit.Preview}",
                 BackgroundColor = Color.FromArgb("15283E"),
                 TextColor = Colors.White,
                 FontSize = 13,
@@ -168,7 +168,7 @@ public sealed class SessionOutputSearchPage : ContentPage
             row.Clicked += (_, _) =>
             {
                 if (closing || lifetime.IsCancellationRequested || revision != renderRevision) return;
-                selectedHit = result;
+                selectedHit = hit;
                 foreach (var child in rows.Children.OfType<Button>())
                 {
                     child.BackgroundColor = Color.FromArgb("15283E");
@@ -176,8 +176,8 @@ public sealed class SessionOutputSearchPage : ContentPage
                 }
                 row.BackgroundColor = Color.FromArgb("155E75");
                 row.FontAttributes = FontAttributes.Bold;
-                detailHeading.Text = $"{result.Name} · captured line {result.Line} · matching excerpt";
-                detail.Text = result.Preview;
+                detailHeading.Text = $"{hit.Name} · captured line {hit.Line} · matching excerpt";
+                detail.Text = hit.Preview;
                 openSession.IsEnabled = true;
             };
             rows.Add(row);
