@@ -129,7 +129,7 @@ public sealed class SavedHostLauncherPage : ContentPage {
             details.Text = "No matching saved host. Change the search or protocol filter.";
         }
         for (int i = 0; i < matches.Count; i++) {
-            int index = i;
+            int rowIndex = i;
             var match = matches[i];
             var row = new Button { Text = $"{(selected == i ? "▶ " : "")}{match.Name} · {match.Protocol}\n{match.Address}:{match.Port}", BackgroundColor = selected == i ? Color.FromArgb("31506F") : Color.FromArgb("15283E"), TextColor = Colors.White };
             StyleButton(row);
@@ -141,7 +141,7 @@ public sealed class SavedHostLauncherPage : ContentPage {
             SemanticProperties.SetDescription(row, $"Select {match.Name}, {match.Protocol}, {match.Address}:{match.Port}");
             row.Clicked += (_, _) => {
                 if (closing || revision != renderRevision || lifetime.IsCancellationRequested) return;
-                selected = index;
+                selected = rowIndex;
                 Render();
             };
             rows.Add(row);
