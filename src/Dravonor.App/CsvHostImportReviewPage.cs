@@ -57,7 +57,7 @@ public sealed class CsvHostImportReviewPage : ContentPage
 
     public CsvHostImportReviewPage(
         string review,
-        bool hasNewFiles,
+        bool canImport,
         CancellationToken lifetime,
         string title = "Review CSV host import",
         string confirmText = "Import reviewed hosts",
@@ -69,7 +69,7 @@ public sealed class CsvHostImportReviewPage : ContentPage
         confirm.Text = confirmText;
         BackgroundColor = Color.FromArgb("0B1423");
         details.Text = review;
-        confirm.IsEnabled = hasNewFiles;
+        confirm.IsEnabled = canImport;
         confirm.Clicked += async (_, _) =>
         {
             // Re-checks state because the click can arrive after Clear or cancellation; Clear
@@ -147,7 +147,7 @@ public sealed class CsvHostImportReviewPage : ContentPage
         {
             Spacing = 6,
         };
-        if (!hasNewFiles)
+        if (!canImport)
             footer.Add(new Label
             {
                 Text = disabledMessage,

@@ -30,7 +30,7 @@ public sealed class MacroLibraryReviewPage : ContentPage
     private bool shown;
     private readonly Button confirm;
 
-    public MacroLibraryReviewPage(string review, bool hasNewFiles, CancellationToken lifetime)
+    public MacroLibraryReviewPage(string review, bool canImport, CancellationToken lifetime)
     {
         this.lifetime = lifetime;
         Title = "Review macro library";
@@ -59,7 +59,7 @@ public sealed class MacroLibraryReviewPage : ContentPage
         findStatus = new Label { TextColor = Colors.LightSlateGray, FontSize = 12 };
         confirm = new Button { Text = "Import reviewed macros" };
         details.Text = review;
-        confirm.IsEnabled = hasNewFiles;
+        confirm.IsEnabled = canImport;
         confirm.Clicked += async (_, _) =>
         {
             // Clear disables confirm, so IsEnabled also blocks a click that races a close.
@@ -133,7 +133,7 @@ public sealed class MacroLibraryReviewPage : ContentPage
         buttons.Add(confirm);
         buttons.Add(cancel, 1, 0);
         var footer = new VerticalStackLayout { Spacing = 6 };
-        if (!hasNewFiles)
+        if (!canImport)
         {
             footer.Add(new Label
             {
