@@ -208,8 +208,7 @@ internal sealed class HostEditorPage : ContentPage
                 {
                     return;
                 }
-                var result = new HostEditorResult(host, created);
-                await CloseAsync(result);
+                await CloseAsync(new HostEditorResult(host, created));
             }
             catch (Exception saveError)
             {

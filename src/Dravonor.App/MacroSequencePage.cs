@@ -77,7 +77,7 @@ public sealed class MacroSequencePage : ContentPage
         commands.Add(Button("+ Output wait", () => Add(new MacroStep(MacroStepKind.WaitForOutput, "", 10000))));
         commands.Add(Button("Preview all steps", () =>
         {
-            try { var candidate = ReadCandidate(); preview.Text = FormatSteps(candidate.Steps); preview.IsVisible = true; editor.IsVisible = false; error.Text = ""; }
+            try { preview.Text = FormatSteps(ReadCandidate().Steps); preview.IsVisible = true; editor.IsVisible = false; error.Text = ""; }
             catch (ArgumentException exception) { error.Text = exception.Message; }
         }));
         commands.Add(Button("Edit selected step", () => { preview.IsVisible = false; editor.IsVisible = true; }));

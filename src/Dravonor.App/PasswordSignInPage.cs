@@ -18,7 +18,7 @@ remember.CheckedChanged+=(_,args)=>{nameRow.IsVisible=notice.IsVisible=args.Valu
 // Unchecked, the credential takes the page title as its name, so validation only blocks a blank
 // name when saving. Validate throws ArgumentException for bad input, which is shown instead of
 // closing.
-connect.Clicked+=async(_,_)=>{if(closing||lifetime.IsCancellationRequested)return;try{Guid id=Guid.NewGuid();Credential c=new(id,remember.IsChecked?name.Text?.Trim()??"":Title,password.Text??"",CredentialKind.Password,null,null);c.Validate();await CloseAsync(new PasswordSignInResult(c,remember.IsChecked));}catch(ArgumentException ex){error.Text=ex.Message;}};
+connect.Clicked+=async(_,_)=>{if(closing||lifetime.IsCancellationRequested)return;try{Credential c=new(Guid.NewGuid(),remember.IsChecked?name.Text?.Trim()??"":Title,password.Text??"",CredentialKind.Password,null,null);c.Validate();await CloseAsync(new PasswordSignInResult(c,remember.IsChecked));}catch(ArgumentException ex){error.Text=ex.Message;}};
 Button cancel=new Button{Text="Cancel"};cancel.Clicked+=async(_,_)=>await CloseAsync(null);Content=WorkspaceEditorLayout.Create(Title,new VerticalStackLayout{Spacing=10,Children={new Label{Text=$"{host.Username} · {host.Name}",TextColor=WorkspaceAppearance.Text},new Label{Text="Password",TextColor=WorkspaceAppearance.Muted},password,new HorizontalStackLayout{Spacing=8,Children={remember,new Label{Text="Save in vault for this host",TextColor=WorkspaceAppearance.Text,VerticalOptions=LayoutOptions.Center}}},nameRow,notice}},WorkspaceEditorLayout.Actions(cancel,connect),error);}
 
 /// <summary>

@@ -29,8 +29,7 @@ internal sealed record RdpSettings(
     {
         // Out-of-range indexes are clamped, so 3 ("Full screen") and anything higher yield 1920 ×
         // 1080 as the windowed size.
-        var idx = Math.Clamp(display, 0, Sizes.Length - 1);
-        (int Width, int Height) size = Sizes[idx];
+        var size = Sizes[Math.Clamp(display, 0, Sizes.Length - 1)];
         // Only exactly 3 sets FullScreen; 4 clamps to 1920 × 1080 but stays windowed.
         return new RdpSettings(size.Width, size.Height, display == 3, clipboard, audio, remember);
     }
