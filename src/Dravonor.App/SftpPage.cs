@@ -59,7 +59,7 @@ public sealed class SftpPage : ContentPage
     private readonly Label selection = new() { TextColor = Colors.White };
     private readonly VerticalStackLayout rows = new() { Spacing = 4 };
     private readonly List<Button> commands = [];
-    private readonly VerticalStackLayout uploadResults = new() { Spacing = 6 };
+    private readonly VerticalStackLayout transferResults = new() { Spacing = 6 };
     private readonly Button cancel = new() { Text = "Cancel operation", IsEnabled = false };
     private readonly Button actions = new() { Text = "Selected actions…", IsEnabled = false };
     private readonly Button previousPage = new() { Text = "Previous page" }, nextPage = new() { Text = "Next page" };
@@ -283,7 +283,7 @@ public sealed class SftpPage : ContentPage
             TextColor = Colors.LightSlateGray,
         });
         fileScroll.Content = rows;
-        var results = new ScrollView { Content = uploadResults, HeightRequest = 110, IsVisible = false };
+        var results = new ScrollView { Content = transferResults, HeightRequest = 110, IsVisible = false };
         var showResults = new Button { Text = "Show transfer results" };
         StyleButton(showResults);
         showResults.Clicked += (_, _) =>
@@ -299,7 +299,7 @@ public sealed class SftpPage : ContentPage
         downloadSelectionCount.FontSize = 12;
         status.FontSize = 12;
         // A new transfer result always shows the panel, even if the user had hidden it.
-        uploadResults.ChildAdded += (_, _) =>
+        transferResults.ChildAdded += (_, _) =>
         {
             results.IsVisible = true;
             showResults.Text = "Hide transfer results";
@@ -954,9 +954,9 @@ public sealed class SftpPage : ContentPage
         }
         RequireActive(ct);
         if (!approved) return;
-        uploadResults.Clear();
+        transferResults.Clear();
         var result = new Label { Text = remote + "\nUploading…", TextColor = Colors.LightSlateGray };
-        uploadResults.Add(result);
+        transferResults.Add(result);
         try
         {
             // Uses the plan validated above, not the file on disk, so changes to the local ZIP
@@ -1042,16 +1042,16 @@ public sealed class SftpPage : ContentPage
         }
         RequireActive(ct);
         if (!approved) return;
-        uploadResults.Clear();
+        transferResults.Clear();
         var labels = new Dictionary<Guid, Label>();
-        uploadResults.Add(new Label { Text = "Upload queue · " + destination, TextColor = Colors.White, FontAttributes = FontAttributes.Bold });
+        transferResults.Add(new Label { Text = "Upload queue · " + destination, TextColor = Colors.White, FontAttributes = FontAttributes.Bold });
         foreach (var entry in plan)
         {
             var label = new Label { TextColor = Colors.LightSlateGray };
             label.Text = entry.Skip
                 ? entry.Item.DestinationPath + "\nSkipped — remote name already exists; never attempted."
                 : TransferText(entry.Item, FileTransferState.Pending, 0);
-            uploadResults.Add(label);
+            transferResults.Add(label);
             labels.Add(entry.Item.Id, label);
         }
         var sources = plan.Where(entry => !entry.Skip).ToDictionary(entry => entry.Item.Id, entry => entry.File);
@@ -1270,14 +1270,14 @@ public sealed class SftpPage : ContentPage
         }
         RequireActive(ct);
         if (!approved) return;
-        uploadResults.Clear();
-        uploadResults.Add(new Label { Text = "Download queue · " + folder.DisplayPath, TextColor = Colors.White, FontAttributes = FontAttributes.Bold });
+        transferResults.Clear();
+        transferResults.Add(new Label { Text = "Download queue · " + folder.DisplayPath, TextColor = Colors.White, FontAttributes = FontAttributes.Bold });
         var labels = new Dictionary<Guid, Label>();
         foreach (var entry in plan)
         {
             var label = new Label { TextColor = Colors.LightSlateGray,
                 Text = entry.Skip ? entry.Item.DestinationPath + "\nSkipped — local name already exists; never attempted." : TransferText(entry.Item, FileTransferState.Pending, 0) };
-            labels.Add(entry.Item.Id, label); uploadResults.Add(label);
+            labels.Add(entry.Item.Id, label); transferResults.Add(label);
         }
         var sources = plan.Where(entry => !entry.Skip).ToDictionary(entry => entry.Item.Id, entry => entry.File);
         var items = plan.Where(entry => !entry.Skip).Select(entry => entry.Item).ToArray();
@@ -1373,9 +1373,9 @@ public sealed class SftpPage : ContentPage
         }
         RequireActive(ct);
         if (!approved) return;
-        uploadResults.Clear();
+        transferResults.Clear();
         var result = new Label { Text = $"Archive: {folder.DisplayPath}\\{name}\nPending", TextColor = Colors.LightSlateGray };
-        uploadResults.Add(result);
+        transferResults.Add(result);
         // Set only after the local file exists, so the failure text can tell "nothing created"
         // apart from "partial ZIP left".
         var created = false;
@@ -1562,7 +1562,7 @@ public sealed class SftpPage : ContentPage
         directoryNavigation.Clear();
         RefreshNavigation();
         credential = null; jump = null;
-        uploadResults.Clear();
+        transferResults.Clear();
         ClearListing();
         directory = "";
         path.Text = ""; filter.Text = ""; status.Text = ""; Title = "Files";
