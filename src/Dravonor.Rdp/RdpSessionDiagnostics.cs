@@ -208,7 +208,7 @@ public sealed class RdpSessionDiagnostics
                         display.Width,
                         display.Height,
                         display.DesktopScaleFactor,
-                        PhysicalScale = 100u,
+                        PhysicalScale = RdpDisplaySize.DeviceScaleFactor,
                     }
                     : null,
                 RemoteDisplay = entry.RemoteDisplay is { } remote
