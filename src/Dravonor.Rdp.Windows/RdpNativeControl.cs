@@ -114,7 +114,7 @@ public sealed class RdpNativeControl : AxHost
         if (size.Width is < 200 or > 8192 || size.Width % 2 != 0 || size.Height is < 200 or > 8192 || size.DesktopScaleFactor is < 100 or > 500)
             throw new ArgumentOutOfRangeException(nameof(size));
         dynamic automation = Automation;
-        automation.UpdateSessionDisplaySettings(size.Width, size.Height, 0u, 0u, 0u, size.DesktopScaleFactor, 100u);
+        automation.UpdateSessionDisplaySettings(size.Width, size.Height, RdpDisplaySize.PhysicalWidth, RdpDisplaySize.PhysicalHeight, RdpDisplaySize.Orientation, size.DesktopScaleFactor, RdpDisplaySize.DeviceScaleFactor);
     }
 
     public void VerifyFitMode(bool fit)
