@@ -1,5 +1,4 @@
 using Dravonor.Core;
-using MauiManager = Microsoft.Maui.Storage.Preferences;
 
 namespace Dravonor.App;
 
@@ -14,13 +13,13 @@ public static class TeamLoginPage
         var page = new InputPage("Sign in to your team",
         [
             new InputField("HTTPS identity-provider issuer",
-                MauiManager.Default.Get("oauth-authority", "https://")),
+                Preferences.Default.Get("oauth-authority", "https://")),
             new InputField("Public OAuth client ID",
-                MauiManager.Default.Get("oauth-client-id", "dravonor-native")),
+                Preferences.Default.Get("oauth-client-id", "dravonor-native")),
             new InputField("API scopes (without openid)",
-                MauiManager.Default.Get("oauth-scope", "offline_access")),
+                Preferences.Default.Get("oauth-scope", "offline_access")),
             new InputField("Audience (optional, provider-specific)",
-                MauiManager.Default.Get("oauth-audience", "")),
+                Preferences.Default.Get("oauth-audience", "")),
         ]);
         var value = await page.ShowAsync(navigation);
         // Null means the page was dismissed, and nothing is signed in or saved.
@@ -30,10 +29,10 @@ public static class TeamLoginPage
         var token = await new TeamAuthenticationService().SignInAsync(config, ct);
         // Settings are stored only after sign-in succeeds, so entries that fail are not
         // remembered.
-        MauiManager.Default.Set("oauth-authority", config.Authority);
-        MauiManager.Default.Set("oauth-client-id", config.ClientId);
-        MauiManager.Default.Set("oauth-scope", config.Scope);
-        MauiManager.Default.Set("oauth-audience", config.Audience ?? "");
+        Preferences.Default.Set("oauth-authority", config.Authority);
+        Preferences.Default.Set("oauth-client-id", config.ClientId);
+        Preferences.Default.Set("oauth-scope", config.Scope);
+        Preferences.Default.Set("oauth-audience", config.Audience ?? "");
         return token;
     }
 }
