@@ -262,7 +262,7 @@ public sealed class TerminalSettingsPage : ContentPage
         closing = true;
         // Pops only when this page is topmost, so another modal above it is never removed; pop
         // errors are swallowed because the page is already closing.
-        try { if (Navigation.ModalStack.LastOrDefault() == (Page)this) await Navigation.PopModalAsync(); }
+        try { if (Navigation.ModalStack.LastOrDefault() == this) await Navigation.PopModalAsync(); }
         catch { }
     }
 }
