@@ -30,7 +30,7 @@ public sealed class SftpTextPreviewPage : ContentPage
     private readonly Entry query = new()
     {
         Placeholder = "Find literal text (case-insensitive)",
-        MaxLength = 512,
+        MaxLength = TerminalOutputSearch.MaximumQueryCharacters,
         IsSpellCheckEnabled = false,
         IsTextPredictionEnabled = false,
         TextColor = Colors.White
@@ -205,7 +205,7 @@ public sealed class SftpTextPreviewPage : ContentPage
         string pattern = query.Text ?? "";
         // Guards text that arrives beyond the Entry's MaxLength of 512, for example if the limit
         // is not applied on a platform.
-        if (pattern.Length > 512)
+        if (pattern.Length > TerminalOutputSearch.MaximumQueryCharacters)
         {
             matches = TerminalOutputSearch.Find(string.Empty, string.Empty, false);
             selectedMatch = -1;

@@ -8,7 +8,7 @@ public sealed class TerminalOutputPage : ContentPage
     private readonly Entry query = new()
     {
         Placeholder = "Find literal text",
-        MaxLength = 512,
+        MaxLength = Dravonor.Core.TerminalOutputSearch.MaximumQueryCharacters,
         IsSpellCheckEnabled = false,
         IsTextPredictionEnabled = false
     };
@@ -140,7 +140,7 @@ public sealed class TerminalOutputPage : ContentPage
             var captured = capture();
             // Snapshots over two million characters are rejected through the catch below, which
             // clears the view instead of showing a partial capture.
-            if (captured.Length > 2000000)
+            if (captured.Length > Dravonor.Core.TerminalOutputSearch.MaximumSnapshotCharacters)
                 throw new ArgumentException("Snapshot exceeds the inspector limit.");
             snapshot = captured;
             snapshotEditor.Text = snapshot;
@@ -175,7 +175,7 @@ public sealed class TerminalOutputPage : ContentPage
             results = Dravonor.Core.TerminalOutputSearch.Find("", "");
             selectedMatch = -1;
             ShowMatch();
-            resultStatus.Text = $"Search is limited to {512} characters.";
+            resultStatus.Text = $"Search is limited to {Dravonor.Core.TerminalOutputSearch.MaximumQueryCharacters} characters.";
         }
     }
 
