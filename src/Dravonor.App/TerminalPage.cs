@@ -27,7 +27,7 @@ public sealed class TerminalPage : ContentPage
     /// Starts at 80 by 24 so the remote side gets a usable size before the first layout; Resize
     /// replaces it once the scroll view has a real size.
     /// </summary>
-    private readonly TerminalBuffer buffer = new(80, 24, 300);
+    private readonly TerminalBuffer buffer = new(80, 24, TerminalScrollback.DefaultLines);
     private readonly Label output;
     private readonly Label status;
     private readonly Entry input;

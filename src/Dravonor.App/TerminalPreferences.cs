@@ -15,7 +15,7 @@ public sealed record TerminalPreferences(
 {
     private const string StorageKey = "terminal.defaults";
     public string AnsiPalette { get; init; } = "classic";
-    public int ScrollbackLines { get; init; } = 300;
+    public int ScrollbackLines { get; init; } = TerminalScrollback.DefaultLines;
 
     public static TerminalPreferences Load()
     {

@@ -167,7 +167,7 @@ public sealed class TerminalSettingsPage : ContentPage
             palette.SelectedIndex = 0;
             follow.IsChecked = true;
             live.IsChecked = OperatingSystem.IsWindows();
-            history.SelectedIndex = Array.IndexOf(historyChoices, 300);
+            history.SelectedIndex = Array.IndexOf(historyChoices, Dravonor.Core.TerminalScrollback.DefaultLines);
             // Called explicitly because assigning an unchanged index or check state raises no
             // change event.
             Preview();

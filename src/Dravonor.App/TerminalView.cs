@@ -10,7 +10,7 @@ public sealed class TerminalView : ContentView
     private readonly CancellationTokenSource lifetime = new();
     private readonly SemaphoreSlim sendGate = new(1, 1);
     private readonly object bufferGate = new();
-    private readonly TerminalBuffer buffer = new(80, 24, 300);
+    private readonly TerminalBuffer buffer = new(80, 24, TerminalScrollback.DefaultLines);
     private readonly Label output = new()
     {
         TextColor = Color.FromArgb("DBE8F4"), FontSize = 14, LineBreakMode = LineBreakMode.NoWrap,
