@@ -1024,7 +1024,7 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         // With SGR mouse reporting on, a Ctrl click belongs to the remote program unless Shift is
         // also held, matching the Ctrl+Shift hint in the tooltip.
         if (inputModes.SgrMouse
-            && (int)inputModes.MouseTracking != 0
+            && inputModes.MouseTracking != TerminalMouseTracking.Off
             && !ShiftHeld(args.KeyModifiers))
             return false;
         var position = args.GetCurrentPoint(native);
