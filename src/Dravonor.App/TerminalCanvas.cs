@@ -1303,17 +1303,17 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         }
         // A pending sample whose button no longer matches the active pointer
         // posture is dropped rather than sent.
-        var cell = motion.TakePending();
-        if (cell is null)
+        var sample = motion.TakePending();
+        if (sample is null)
             return;
         // Button 3 marks hover. A sample queued during a drag is dropped if the drag has ended,
         // and a hover sample is dropped if a drag has started.
-        if (cell.Button != (remotePointerId is null ? 3 : remoteButton))
+        if (sample.Button != (remotePointerId is null ? 3 : remoteButton))
         {
             motion.Reset();
             return;
         }
-        mouseInput?.Invoke(cell);
+        mouseInput?.Invoke(sample);
     }
 
     void RemoteExited(object? sender, PointerRoutedEventArgs args)
