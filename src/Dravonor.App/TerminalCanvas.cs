@@ -415,18 +415,18 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         {
             // Ten glyphs are measured and divided by 10 to average out per-glyph rounding. The
             // wider of regular and bold sets the cell so bold text fits the advance.
-            var singleWidth = canvas.GetStringSize("MMMMMMMMMM", regular, fontSize);
+            var regularWidth = canvas.GetStringSize("MMMMMMMMMM", regular, fontSize);
             var boldWidth = canvas.GetStringSize("MMMMMMMMMM", bold, fontSize);
             // A zero or non-finite measure leaves measured false, so a later Draw tries again.
-            if (float.IsFinite(singleWidth.Width) && float.IsFinite(singleWidth.Height)
+            if (float.IsFinite(regularWidth.Width) && float.IsFinite(regularWidth.Height)
                 && float.IsFinite(boldWidth.Width) && float.IsFinite(boldWidth.Height)
-                && singleWidth.Width > 0 && singleWidth.Height > 0)
+                && regularWidth.Width > 0 && regularWidth.Height > 0)
             {
                 CancelPendingMotion();
                 wheel.Reset();
                 var metrics = TerminalCellMetrics.Measure(
-                    Math.Max(singleWidth.Width, boldWidth.Width) / 10,
-                    singleWidth.Height, boldWidth.Height, fontSize, rasterScale);
+                    Math.Max(regularWidth.Width, boldWidth.Width) / 10,
+                    regularWidth.Height, boldWidth.Height, fontSize, rasterScale);
                 CellWidth = (float)metrics.Width;
                 CellHeight = (float)metrics.Height;
                 textTop = (float)metrics.TextTop;
