@@ -415,18 +415,18 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         {
             // Ten glyphs are measured and divided by 10 to average out per-glyph rounding. The
             // wider of regular and bold sets the cell so bold text fits the advance.
-            var singleWidth = canvas.GetStringSize("MMMMMMMMMM", regular, fontSize);
+            var regularWidth = canvas.GetStringSize("MMMMMMMMMM", regular, fontSize);
             var boldWidth = canvas.GetStringSize("MMMMMMMMMM", bold, fontSize);
             // A zero or non-finite measure leaves measured false, so a later Draw tries again.
-            if (float.IsFinite(singleWidth.Width) && float.IsFinite(singleWidth.Height)
+            if (float.IsFinite(regularWidth.Width) && float.IsFinite(regularWidth.Height)
                 && float.IsFinite(boldWidth.Width) && float.IsFinite(boldWidth.Height)
-                && singleWidth.Width > 0 && singleWidth.Height > 0)
+                && regularWidth.Width > 0 && regularWidth.Height > 0)
             {
                 CancelPendingMotion();
                 wheel.Reset();
                 var metrics = TerminalCellMetrics.Measure(
-                    Math.Max(singleWidth.Width, boldWidth.Width) / 10,
-                    singleWidth.Height, boldWidth.Height, fontSize, rasterScale);
+                    Math.Max(regularWidth.Width, boldWidth.Width) / 10,
+                    regularWidth.Height, boldWidth.Height, fontSize, rasterScale);
                 CellWidth = (float)metrics.Width;
                 CellHeight = (float)metrics.Height;
                 textTop = (float)metrics.TextTop;
@@ -1024,7 +1024,7 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         // With SGR mouse reporting on, a Ctrl click belongs to the remote program unless Shift is
         // also held, matching the Ctrl+Shift hint in the tooltip.
         if (inputModes.SgrMouse
-            && (int)inputModes.MouseTracking != 0
+            && inputModes.MouseTracking != TerminalMouseTracking.Off
             && !ShiftHeld(args.KeyModifiers))
             return false;
         var position = args.GetCurrentPoint(native);
@@ -1303,17 +1303,17 @@ sealed partial class TerminalCanvas : GraphicsView, IDrawable
         }
         // A pending sample whose button no longer matches the active pointer
         // posture is dropped rather than sent.
-        var cell = motion.TakePending();
-        if (cell is null)
+        var sample = motion.TakePending();
+        if (sample is null)
             return;
         // Button 3 marks hover. A sample queued during a drag is dropped if the drag has ended,
         // and a hover sample is dropped if a drag has started.
-        if (cell.Button != (remotePointerId is null ? 3 : remoteButton))
+        if (sample.Button != (remotePointerId is null ? 3 : remoteButton))
         {
             motion.Reset();
             return;
         }
-        mouseInput?.Invoke(cell);
+        mouseInput?.Invoke(sample);
     }
 
     void RemoteExited(object? sender, PointerRoutedEventArgs args)
