@@ -17,7 +17,7 @@ public sealed class SftpSession : IAsyncDisposable
         // The connect runs on a pool thread with no token so it cannot be torn down midway;
         // WaitAsync lets the caller stop waiting, and a connection that still finishes in the
         // background is then disposed.
-        var connect = Task.Run(() => new SftpSession(SshClientFactory.Create(host, credential, jump, interaction)), CancellationToken.None);
+        var connect = Task.Run(() => new SftpSession(SftpClientFactory.Create(host, credential, jump, interaction)), CancellationToken.None);
         try { await connect.WaitAsync(ct).ConfigureAwait(false); }
         catch (OperationCanceledException)
         {

@@ -105,7 +105,7 @@ internal static partial class SshConnection
 }
 
 /// <summary>Opens connected SFTP clients with the same pin, credential and route rules.</summary>
-internal static class SshClientFactory
+internal static class SftpClientFactory
 {
     public static SftpClient Create(Host host, Credential? credential, SshJumpRoute? jump,
         SshAuthenticationInteraction? interaction)
