@@ -42,7 +42,7 @@ public sealed class SftpSession : IAsyncDisposable
             // Walks each ancestor from the root and requires it to already exist as a real
             // directory, not a link; nothing is created here. For "/a/b/c" it checks "/a" in "/"
             // and then "/a/b" in "/a".
-            async Task CreateAncestors(string entry)
+            async Task VerifyAncestors(string entry)
             {
                 var prefix = "";
                 foreach (var part in RemoteDirectoryNavigation.Parent(entry)
@@ -58,7 +58,7 @@ public sealed class SftpSession : IAsyncDisposable
                             "or is not a directory. Inspect the partial tree.");
                 }
             }
-            await CreateAncestors(destination).ConfigureAwait(false);
+            await VerifyAncestors(destination).ConfigureAwait(false);
             // Fails if the destination already exists, so an upload never merges into an existing
             // folder.
             await client.CreateDirectoryAsync(destination, ct).ConfigureAwait(false);
@@ -69,7 +69,7 @@ public sealed class SftpSession : IAsyncDisposable
                 var path = destination + "/" + entry.Path;
                 // Ancestors are rechecked for every entry because the tree may be changed remotely
                 // between files.
-                await CreateAncestors(path).ConfigureAwait(false);
+                await VerifyAncestors(path).ConfigureAwait(false);
                 if (entry.IsDirectory)
                 {
                     await client.CreateDirectoryAsync(path, ct).ConfigureAwait(false);
