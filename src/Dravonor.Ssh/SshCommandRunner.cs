@@ -25,17 +25,17 @@ public sealed class SshCommandRunner : ICommandRunner
         // execute, for both the caller's cancellation and the two-minute limit.
         using var registration = timeout.Token.Register(client.Dispose);
         await client.ConnectAsync(timeout.Token).ConfigureAwait(false);
-        using var task = client.CreateCommand(command);
+        using var sshCommand = client.CreateCommand(command);
         // Both streams are drained while the command runs, so the remote side is not left waiting
         // on a full channel before exit.
-        var stdout = ReadBoundedAsync(task.OutputStream, timeout);
-        var stderr = ReadBoundedAsync(task.ExtendedOutputStream, timeout);
+        var stdout = ReadBoundedAsync(sshCommand.OutputStream, timeout);
+        var stderr = ReadBoundedAsync(sshCommand.ExtendedOutputStream, timeout);
         // A cancel from the output limit reports the reader's IOException, not the cancellation.
-        try { await task.ExecuteAsync(timeout.Token).ConfigureAwait(false); }
+        try { await sshCommand.ExecuteAsync(timeout.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { await Task.WhenAll(stdout, stderr).ConfigureAwait(false); throw; }
         return new CommandResult(
             host.Id,
-            task.ExitStatus,
+            sshCommand.ExitStatus,
             await stdout.ConfigureAwait(false),
             await stderr.ConfigureAwait(false));
     }
