@@ -14,7 +14,7 @@ public static class SshHostKey
     /// <summary>Connects without authentication and returns the host key when receipt succeeds.</summary>
     public static async Task<string> DiscoverAsync(Host host, CancellationToken ct = default)
     {
-        String fingerprint = null;
+        string? fingerprint = null;
         if (host.Protocol != ConnectionProtocol.Ssh)
         {
             throw new ArgumentException("Select an SSH host.");
