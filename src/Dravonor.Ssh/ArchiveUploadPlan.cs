@@ -59,7 +59,7 @@ public sealed class ArchiveUploadPlan {
         using var zip = new ZipArchive(snapshot, ZipArchiveMode.Read, true);
         if (zip.Entries.Count > MaximumEntries || zip.Entries.Count == 0)
             throw new IOException("Choose a nonempty ZIP with at most 256 entries.");
-        // Keys are compared case-insensitively, so "A/x" and "a/x" collide. The check at line 81
+        // Keys are compared case-insensitively, so "A/x" and "a/x" collide. The existing.Path check below
         // then rejects any case-variant spelling of a path that is already recorded.
         var entries = new Dictionary<string, ArchiveUploadEntry>(
             StringComparer.OrdinalIgnoreCase);
