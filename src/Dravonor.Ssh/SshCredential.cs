@@ -12,7 +12,7 @@ public static class SshCredential
     {
         credential.Validate();
         // The length cap applies only to password credentials.
-        if (credential.Kind == CredentialKind.Password && credential.Password.Length > Credential.MaximumSecretCharacters)
+        if (credential.Kind == CredentialKind.Password && credential.Password.Length > 16384)
             throw new ArgumentException(
                 "New or edited passwords must contain at most 16,384 characters.");
         // The key is parsed only to prove it opens, then disposed at once.
