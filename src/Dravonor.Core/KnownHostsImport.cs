@@ -96,7 +96,7 @@ public static class KnownHostsImport
             }
             reviews.Add(new(row, $"Parsed {parsed.Count} literal endpoint(s).", fingerprint));
         }
-        var values2 = new Dictionary<Guid, string>();
+        var pins = new Dictionary<Guid, string>();
         var matched = 0;
         foreach (var host in workspace.Hosts.Where(host => host.Protocol == ConnectionProtocol.Ssh))
         {
@@ -113,11 +113,11 @@ public static class KnownHostsImport
                 var value = found.Single();
                 // An existing pin is never replaced; only unset pins enter the plan.
                 if (!string.IsNullOrEmpty(host.HostKeySha256)) reviews.Add(new(label, host.HostKeySha256 == value ? "Unchanged: saved pin already matches." : "Skipped: existing pin differs; replacement requires individual host-key review.", value));
-                else { values2.Add(host.Id, value); reviews.Add(new(label, "Import: fill previously unset pin.", value)); }
+                else { pins.Add(host.Id, value); reviews.Add(new(label, "Import: fill previously unset pin.", value)); }
             }
         }
         if (matched == 0) reviews.Add(new("Saved SSH hosts", "No literal address/port matches. No hosts or credentials are created.", null));
-        return new(workspace, values2, reviews);
+        return new(workspace, pins, reviews);
     }
 
     /// <summary>Accept literal OpenSSH HostName or [HostName]:Port aliases only.</summary>
