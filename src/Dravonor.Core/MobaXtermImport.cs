@@ -56,10 +56,10 @@ public static async Task<string> ReadAsync(Stream source, CancellationToken ct =
             var details = definition.Split('#'); var flags = details.Length > 2 ? details[2].Split('%') : [];
             // Only seven-field definitions with an empty first field, a numeric second field and
             // kind flag 0 (SSH) or 4 (RDP) are importable.
-            var kindFlag = flags.Length > 0 ? flags[0] : ""; var rdpKind = details.Length == 7 && details[0].Length == 0 && int.TryParse(details[1], NumberStyles.None, CultureInfo.InvariantCulture, out _) && flags.Length >= 4 && kindFlag is "0" or "4";
+            var kindFlag = flags.Length > 0 ? flags[0] : ""; var importable = details.Length == 7 && details[0].Length == 0 && int.TryParse(details[1], NumberStyles.None, CultureInfo.InvariantCulture, out _) && flags.Length >= 4 && kindFlag is "0" or "4";
             // Unsupported or incomplete bookmarks become skipped rows rather than errors, so the
             // rest can still import.
-            if (!rdpKind || section.Path is null || flags[3].Length == 0) { skippedRows.Add(new(lineNumber, $"Bookmark at line {lineNumber}", "", 0, "", ConnectionProtocol.Ssh, "", "Skipped: unsupported bookmark structure/protocol or missing explicit username/folder metadata.", false)); continue; }
+            if (!importable || section.Path is null || flags[3].Length == 0) { skippedRows.Add(new(lineNumber, $"Bookmark at line {lineNumber}", "", 0, "", ConnectionProtocol.Ssh, "", "Skipped: unsupported bookmark structure/protocol or missing explicit username/folder metadata.", false)); continue; }
             var values = new[] { bookmarkName, flags[1], kindFlag == "0" ? "ssh" : "rdp", flags[2], flags[3], section.Path };
             // Leading or trailing whitespace or control characters reject the whole import instead
             // of being trimmed.
