@@ -156,8 +156,8 @@ public sealed class DeviceAwareVaultHandler:DelegatingHandler
         if(request.Headers.Authorization is not{Scheme:"Bearer",Parameter:{} token})throw new DeviceAccessException("device_identity_missing");
         // Any caller-supplied device header is removed first, so only the checked credential is
         // sent.
-        request.Headers.Remove("X-DRAVONOR-Device");var checked_=await access.CheckAsync(transport,endpoint,token,ct);changed?.Invoke(checked_.Status);DeviceAccessClient.RequireOnlineAccess(checked_.Status);
-        if(checked_.Credential is not null)request.Headers.Add("X-DRAVONOR-Device",checked_.Credential.ToHeaderValue());
+        request.Headers.Remove("X-DRAVONOR-Device");var check=await access.CheckAsync(transport,endpoint,token,ct);changed?.Invoke(check.Status);DeviceAccessClient.RequireOnlineAccess(check.Status);
+        if(check.Credential is not null)request.Headers.Add("X-DRAVONOR-Device",check.Credential.ToHeaderValue());
         // The response is disposed before a device denial is rethrown, since the caller never
         // receives it.
         var response=await base.SendAsync(request,ct);try{await DeviceAccessClient.ThrowIfDeniedAsync(response,ct);}catch{response.Dispose();throw;}return response;
