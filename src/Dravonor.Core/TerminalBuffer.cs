@@ -590,8 +590,8 @@ public sealed class TerminalBuffer
         var privateMode = raw.StartsWith('?');
         if (privateMode) raw = raw[1..];
         if (raw.Any(c => !char.IsAsciiDigit(c) && c != ';')) { emojiTail = null; return; }
-        // Empty parameters read as 0 and too-large ones as 10000, so later counts stay bounded; Q
-        // then turns 0 into the default.
+        // Empty parameters read as 0 and too-large ones as 10000, so later counts stay bounded;
+        // Parameter then turns 0 into the default.
         var parameters = raw.Split(';').Select(static x => x.Length == 0 ? 0 : int.TryParse(x, out var value) ? Math.Clamp(value, 0, 10_000) : 10_000).ToArray();
 
         if (operation is 'n' or 't')
@@ -635,7 +635,7 @@ public sealed class TerminalBuffer
         if (operation == 'b')
         {
             if (lastGraphic is { } graphic)
-                for (var i = 0; i < Q(0, 1); i++) Put(graphic.Text, graphic.Width);
+                for (var i = 0; i < Parameter(0, 1); i++) Put(graphic.Text, graphic.Width);
             return;
         }
         if (operation == 's') { SaveCursor(); return; }
@@ -663,39 +663,39 @@ public sealed class TerminalBuffer
             Active.Column = Math.Min(Active.Column, Columns - 1);
             switch (operation)
             {
-                case 'A': MoveVertical(-Q(0, 1)); break;
-                case 'B': MoveVertical(Q(0, 1)); break;
-                case 'C': Active.Column = Math.Min(Columns - 1, Active.Column + Q(0, 1)); break;
-                case 'D': Active.Column = Math.Max(0, Active.Column - Q(0, 1)); break;
-                case 'E': MoveVertical(Q(0, 1)); Active.Column = 0; break;
-                case 'F': MoveVertical(-Q(0, 1)); Active.Column = 0; break;
-                case 'I': MoveTab(Q(0, 1), true); break;
-                case 'Z': MoveTab(Q(0, 1), false); break;
-                case 'G': Active.Column = Math.Clamp(Q(0, 1) - 1, 0, Columns - 1); break;
-                case 'd': PositionRow(Q(0, 1)); break;
+                case 'A': MoveVertical(-Parameter(0, 1)); break;
+                case 'B': MoveVertical(Parameter(0, 1)); break;
+                case 'C': Active.Column = Math.Min(Columns - 1, Active.Column + Parameter(0, 1)); break;
+                case 'D': Active.Column = Math.Max(0, Active.Column - Parameter(0, 1)); break;
+                case 'E': MoveVertical(Parameter(0, 1)); Active.Column = 0; break;
+                case 'F': MoveVertical(-Parameter(0, 1)); Active.Column = 0; break;
+                case 'I': MoveTab(Parameter(0, 1), true); break;
+                case 'Z': MoveTab(Parameter(0, 1), false); break;
+                case 'G': Active.Column = Math.Clamp(Parameter(0, 1) - 1, 0, Columns - 1); break;
+                case 'd': PositionRow(Parameter(0, 1)); break;
                 // The row is relative to the scroll region in origin mode; the column is always
                 // absolute and clamped.
-                case 'H' or 'f': PositionRow(Q(0, 1)); Active.Column = Math.Clamp(Q(1, 1) - 1, 0, Columns - 1); break;
-                case 'J': EraseDisplay(Q(0, 0)); break;
-                case 'K': EraseLine(Q(0, 0)); break;
+                case 'H' or 'f': PositionRow(Parameter(0, 1)); Active.Column = Math.Clamp(Parameter(1, 1) - 1, 0, Columns - 1); break;
+                case 'J': EraseDisplay(Parameter(0, 0)); break;
+                case 'K': EraseLine(Parameter(0, 0)); break;
                 case 'r':
-                    var top = Q(0, 1) - 1; var bottom = Q(1, Rows) - 1;
+                    var top = Parameter(0, 1) - 1; var bottom = Parameter(1, Rows) - 1;
                     // An invalid region is ignored; a valid one also homes the cursor.
                     if (top < bottom && top >= 0 && bottom < Rows) { Active.Top = top; Active.Bottom = bottom; HomeCursor(); }
                     break;
-                case 'L': if (InMargins()) ScrollDown(Active.Row, Active.Bottom, Q(0, 1)); break;
-                case 'M': if (InMargins()) ScrollUp(Active.Row, Active.Bottom, Q(0, 1), false); break;
-                case 'S': ScrollUp(Active.Top, Active.Bottom, Q(0, 1), true); break;
-                case 'T': ScrollDown(Active.Top, Active.Bottom, Q(0, 1)); break;
-                case '@': ShiftCharacters(Q(0, 1), true); break;
-                case 'P': ShiftCharacters(Q(0, 1), false); break;
+                case 'L': if (InMargins()) ScrollDown(Active.Row, Active.Bottom, Parameter(0, 1)); break;
+                case 'M': if (InMargins()) ScrollUp(Active.Row, Active.Bottom, Parameter(0, 1), false); break;
+                case 'S': ScrollUp(Active.Top, Active.Bottom, Parameter(0, 1), true); break;
+                case 'T': ScrollDown(Active.Top, Active.Bottom, Parameter(0, 1)); break;
+                case '@': ShiftCharacters(Parameter(0, 1), true); break;
+                case 'P': ShiftCharacters(Parameter(0, 1), false); break;
                 case 'X':
-                    ClearRange(Active.Lines[Active.Row], Active.Column, Math.Min(Q(0, 1), Columns - Active.Column));
+                    ClearRange(Active.Lines[Active.Row], Active.Column, Math.Min(Parameter(0, 1), Columns - Active.Column));
                     break;
             }
         }
 
-        int Q(int i, int fallback = 1) => i >= parameters.Length || parameters[i] == 0 ? fallback : parameters[i];
+        int Parameter(int i, int fallback = 1) => i >= parameters.Length || parameters[i] == 0 ? fallback : parameters[i];
     }
 
     private void ResetTabStops()
