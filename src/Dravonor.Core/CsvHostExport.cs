@@ -21,7 +21,7 @@ public static class CsvHostExport
             while (id is not null) { path.Add(groups[id.Value]); id = groups[id.Value].ParentId; }
             if (folderId is { } requestedFolder && !path.Any(g => g.Id == requestedFolder)) continue;
             // Checked before adding, so the 1,001st host in scope fails, not the 1,000th.
-            if (exportRows.Count == 1000) throw new ArgumentException("CSV export is limited to 1,000 hosts. Export a smaller folder.");
+            if (exportRows.Count == CsvHostImport.MaximumRows) throw new ArgumentException("CSV export is limited to 1,000 hosts. Export a smaller folder.");
             path.Reverse(); if (path.Any(g => ambiguousGroups.Contains(g.Id))) throw new ArgumentException("CSV cannot preserve ambiguous sibling group names. Rename the groups before exporting.");
             if (path.Any(g => g.Name.Contains('/') || g.Name != g.Name.Trim())) throw new ArgumentException("CSV group names cannot contain slashes or surrounding whitespace. Rename the group before exporting.");
             var row = new CsvHostExportRow(host.Name, host.Address, host.Protocol, host.Port, host.Username, string.Join('/', path.Select(g => g.Name)));
@@ -42,7 +42,7 @@ public static class CsvHostExport
             bytes += Encoding.UTF8.GetByteCount(line);
             // The running total includes the header and CRLFs, so the 1,048,576-byte limit applies
             // to the whole encoded file.
-            if (bytes > 1048576) throw new ArgumentException("CSV export is limited to 1 MiB. Export a smaller folder.");
+            if (bytes > CsvHostImport.MaximumBytes) throw new ArgumentException("CSV export is limited to 1 MiB. Export a smaller folder.");
             builder.Append(line);
         }
         var csv = builder.ToString();

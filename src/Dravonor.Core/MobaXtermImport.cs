@@ -19,7 +19,7 @@ public static async Task<string> ReadAsync(Stream source, CancellationToken ct =
     {
         ArgumentNullException.ThrowIfNull(workspace); ArgumentNullException.ThrowIfNull(config); workspace.Validate();
         // The limit is measured in UTF-8 bytes, not characters.
-        if (Encoding.UTF8.GetByteCount(config) > 1_048_576) throw new ArgumentException("MobaXterm import is limited to 1 MiB.");
+        if (Encoding.UTF8.GetByteCount(config) > CsvHostImport.MaximumBytes) throw new ArgumentException("MobaXterm import is limited to 1 MiB.");
         var sections = new List<Section>(); var seen = new HashSet<string>(StringComparer.Ordinal); Section? current = null; var bookmarks = 0;
         foreach (var (line, raw) in config.TrimStart('\uFEFF').Replace("\r\n", "\n").Split('\n').Select((v, i) => (i + 1, v)))
             if (raw.StartsWith('['))
