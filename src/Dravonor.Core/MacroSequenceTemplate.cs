@@ -76,7 +76,7 @@ public static class MacroSequenceTemplate
             foreach (var name in source.Steps.Where(step => step.Kind == MacroStepKind.Command).SelectMany(step => MacroTemplate.GetParameters(step.Command)))
                 if (names.Add(name))
                 {
-                    if (names.Count > 16) throw new ArgumentException("A parameterized sequence supports at most 16 distinct parameters.");
+                    if (names.Count > MacroTemplate.MaximumParameters) throw new ArgumentException("A parameterized sequence supports at most 16 distinct parameters.");
                     parameters.Add(name);
                 }
         return parameters.AsReadOnly();
