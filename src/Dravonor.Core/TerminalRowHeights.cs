@@ -53,5 +53,5 @@ public static class TerminalRowHeights
     /// <summary>
     /// 0 means unset. Other values must fall in the same 360–1200 range used for pane heights.
     /// </summary>
-    private static bool IsValid(int height)=>height==0||height is>=360 and<=1200;
+    private static bool IsValid(int height)=>height==0||height is>=TerminalPaneResize.MinimumHeight and<=TerminalPaneResize.MaximumHeight;
 }
