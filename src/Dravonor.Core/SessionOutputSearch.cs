@@ -40,7 +40,7 @@ public static class SessionOutputSearch
             s.Text is null || s.Text.Length > MaximumCharactersPerSession) ||
             snapshots.Select(s => s.Id).Distinct().Count() != snapshots.Count)
             throw new ArgumentException("Invalid or oversized session snapshot set.");
-        if (query.Length > 512)
+        if (query.Length > TerminalOutputSearch.MaximumQueryCharacters)
             throw new ArgumentException("Search text is limited to 512 characters.");
 
         var hits = new List<SessionOutputHit>();
