@@ -55,10 +55,10 @@ public sealed class TerminalBuffer
     public bool CursorBlink { get; private set; } = true;
     public TerminalInputModes InputModes { get; private set; } = new();
 
-    public TerminalBuffer(int columns = 80, int rows = 24, int scrollbackLines = 300, string ansiPalette = "classic")
+    public TerminalBuffer(int columns = 80, int rows = 24, int scrollbackLines = TerminalScrollback.DefaultLines, string ansiPalette = "classic")
     {
         // Scrollback of 0 disables history entirely.
-        if (scrollbackLines is < 0 or > 5000) throw new ArgumentOutOfRangeException(nameof(scrollbackLines));
+        if (scrollbackLines is < 0 or > TerminalScrollback.MaximumLines) throw new ArgumentOutOfRangeException(nameof(scrollbackLines));
         historyLimit = scrollbackLines;
         this.ansiPalette = TerminalAnsiPalette.Normalize(ansiPalette);
         primary = new();

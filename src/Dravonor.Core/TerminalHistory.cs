@@ -100,7 +100,7 @@ internal sealed class TerminalHistoryProjectionCache
     {
         // Column counts from 10 to 300 and at most 5000 source rows are accepted; the exception
         // names columns for both cases.
-        if (columns is < 10 or > 300 || source.Count > 5000) throw new ArgumentOutOfRangeException(nameof(columns));
+        if (columns is < 10 or > 300 || source.Count > TerminalScrollback.MaximumLines) throw new ArgumentOutOfRangeException(nameof(columns));
         if (width != columns) { Clear(); width = columns; }
         // The last projection is reused only when the very same list instance is passed in, so
         // callers must pass a new list after changing it.
