@@ -1,7 +1,7 @@
 namespace Dravonor.Core;
 
 /// <summary>
-/// Local idle-lock timing only; never saved vault CoreContracts, not a HostRecord,
+/// Local idle-lock timing only; never saved vault data, not a Host record,
 /// credential copy, sync/plugin/audit payload, and never records an audit event.
 /// </summary>
 public sealed class InactivityLockPolicy
